@@ -191,6 +191,16 @@ public class ConfigSetting : INotifyPropertyChanged
             }
         }
         public bool ShowCategoryHeader { get; set; }
+        // Hidden from the settings list and its search.
+        public bool AdminOnly { get; set; }
+
+        private bool _isNew;
+        // Set from the new-settings tracker; such settings are listed in their own group.
+        public bool IsNew
+        {
+            get => _isNew;
+            set { if (_isNew == value) return; _isNew = value; OnPropertyChanged(nameof(IsNew)); }
+        }
 
         // Visibility properties for the UI
         public Visibility DefaultValueVisibility => 

@@ -32,6 +32,11 @@ namespace MineTec.Models
         public bool IsInstalled { get; set; }
         public string? SteamAppId { get; set; }
         public string? ModSourceError { get; set; }
+        /// <summary>
+        /// The project path of a generic (unsupported) game, which identifies it among manual
+        /// entries; null for catalogue games.
+        /// </summary>
+        public string? ConfigKey { get; set; }
 
         /// <summary>
         /// Only the two generic prefixes are shown as they are. Any other first prefix, an empty

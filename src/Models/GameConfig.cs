@@ -81,6 +81,8 @@ namespace MineTec.Models
         public bool IsInstalled { get; set; }
         public string? InstalledVersion { get; set; }
         public string? AvailableVersion { get; set; }
+        public string? DownloadUrl { get; set; }
+        public bool CanBeUninstalled => IsInstalled;
         public bool HasVersionMismatch => 
             IsInstalled && 
             !string.IsNullOrEmpty(AvailableVersion) && 

@@ -1,18 +1,6 @@
 namespace MineTec.Services
 {
     /// <summary>
-    /// A single step in the archive transfer lifecycle; base games and add-ons share the same flow.
-    /// </summary>
-    public enum ArchiveTransferStage
-    {
-        /// <summary>Streaming the archive from the server.</summary>
-        Downloading,
-
-        /// <summary>Reading the downloaded archive and writing its files into the game.</summary>
-        Extracting,
-    }
-
-    /// <summary>
     /// Progress of an archive download or extraction. <see cref="TotalBytes"/> is zero when the total cannot be known
     /// (a server that omits the content length), so determinate consumers must check <see cref="IsDeterminate"/> first.
     /// </summary>

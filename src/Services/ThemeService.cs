@@ -1,7 +1,6 @@
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Media;
 using MineTec.Models;
-using MineTec.Utils;
 
 namespace MineTec.Services
 {

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.Json;
-using MineTec.Utils;
 
 namespace MineTec.Services
 {

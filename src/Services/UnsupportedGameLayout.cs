@@ -26,6 +26,9 @@ public sealed class UnsupportedGameLayout
     public string ExecutablePath { get; private init; } = string.Empty;
     public string DisplayName { get; private init; } = string.Empty;
 
+    /// <summary>A catalogue key, not one made for a generic game.</summary>
+    public static bool IsSupported(string? key) => !string.IsNullOrEmpty(key) && !IsUnsupportedGameKey(key);
+
     public static bool IsUnsupportedGameKey(string? key)
     {
         return key?.StartsWith(KeyPrefix, StringComparison.Ordinal) == true;

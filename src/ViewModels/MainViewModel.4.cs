@@ -7,7 +7,6 @@ using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media.Imaging;
-using MineTec.Helpers;
 using MineTec.Models;
 using MineTec.Services;
 using System.Diagnostics;

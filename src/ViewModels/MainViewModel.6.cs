@@ -12,7 +12,6 @@ using Microsoft.UI.Xaml.Controls;
 using MineTec.Converters;
 using MineTec.Models;
 using MineTec.Services;
-using MineTec.Services.Downloads;
 using MineTec.Views;
 
 namespace MineTec.ViewModels

@@ -13,12 +13,8 @@ using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
-using MineTec.Commands;
 using MineTec.Models;
 using MineTec.Services;
-using MineTec.Views.AdminPanel.Controls;
-using MineTec.Views.AdminPanel.Dialogs;
-using MineTec.Views.Wizard.Controls;
 using Windows.Storage;
 using Windows.Storage.Pickers;
 
