@@ -12,14 +12,14 @@ public class UpdateService : IInitializableService
 {
     private readonly HttpClient _httpClient;
     public bool IsInitialized { get; private set; }
-    private readonly string _s3BaseUrl = "https://updates.example/";
-    private readonly string _gameDataUrl = "https://updates.example/gamedata.json";
-    private readonly string _gamesTableUrl = "https://updates.example/GAMES_TABLE.html";
-    private readonly string _versionUrl = "https://updates.example/version.json";
-    private readonly string _descriptionOverridesUrl = "https://updates.example/description_overrides.json";
-    private readonly string _nameOverridesUrl = "https://updates.example/name_overrides.json";
-    private readonly string _uiCategoriesUrl = "https://updates.example/ui_categories.json";
-    private readonly string _faqUrl = "https://updates.example/faq.json";
+    private readonly string _s3BaseUrl;
+    private string _gameDataUrl => _s3BaseUrl + "gamedata.json";
+    private string _gamesTableUrl => _s3BaseUrl + "GAMES_TABLE.html";
+    private string _versionUrl => _s3BaseUrl + "version.json";
+    private string _descriptionOverridesUrl => _s3BaseUrl + "description_overrides.json";
+    private string _nameOverridesUrl => _s3BaseUrl + "name_overrides.json";
+    private string _uiCategoriesUrl => _s3BaseUrl + "ui_categories.json";
+    private string _faqUrl => _s3BaseUrl + "faq.json";
 
     // Default manifest file names
     private readonly string _modsManifestFile = "mods_manifest.json";
@@ -35,7 +35,12 @@ public class UpdateService : IInitializableService
 
     public UpdateService()
     {
+        // The update host is a setting (with a trailing slash), so a local server can stand in for it.
+        _s3BaseUrl = Environment.GetEnvironmentVariable("MINETEC_UPDATES_URL") ?? "https://updates.example/";
         _httpClient = new HttpClient();
+        // Every call sets its own ceiling; the client's default 100 s would cut the installer
+        // download short of its 5 minutes.
+        _httpClient.Timeout = Timeout.InfiniteTimeSpan;
         _httpClient.DefaultRequestHeaders.Add("User-Agent", "MineTec");
         // Disable all caching at the HTTP client level for update checks
         _httpClient.DefaultRequestHeaders.CacheControl = new System.Net.Http.Headers.CacheControlHeaderValue
