@@ -12,8 +12,11 @@ namespace MineTec.Services
             if (string.IsNullOrWhiteSpace(keybind))
                 return false;
 
+            // The mod writes its switches as On/Off; 1 and true are read as on as well.
             var value = enableKeybindsValue?.Trim();
-            return value == "1" || string.Equals(value, "true", StringComparison.OrdinalIgnoreCase);
+            return value == "1" ||
+                   string.Equals(value, "on", StringComparison.OrdinalIgnoreCase) ||
+                   string.Equals(value, "true", StringComparison.OrdinalIgnoreCase);
         }
     }
 }

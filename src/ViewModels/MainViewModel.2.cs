@@ -102,47 +102,6 @@ public partial class MainViewModel : INotifyPropertyChanged
         }
     }
 
-    public async Task<bool> DeleteSavedPreset(SavedGamePreset preset)
-    {
-        if (preset?.Name == null || SelectedGame?.Name == null)
-        {
-            return false;
-        }
-
-        try
-        {
-            var banner = new ActionBanner(new ActionBannerModel
-            {
-                Type = ActionBannerType.Warning,
-                Message = $"Delete preset '{preset.Name}'?",
-                ButtonContent = "Delete",
-                ButtonAction = async () =>
-                {
-                    await DeletePreset(preset.Name);
-                    return "Preset deleted";
-                },
-                DismissSeconds = 15
-            });
-
-            // Falls back to this view model's XamlRoot when the main window content is not a
-            // FrameworkElement. If neither is available the banner is never shown, yet true is
-            // still returned.
-            var parent = App.MainWindow.Content as FrameworkElement
-                ?? XamlRoot?.Content as FrameworkElement;
-            if (parent != null)
-            {
-                banner.AttachTo(parent);
-            }
-
-            LogService.LogInfo($"DeleteSavedPreset banner shown for {preset.Name}");
-            return true;
-        }
-        catch
-        {
-            return false;
-        }
-    }
-
     public bool IsSavedPreset(string presetName)
     {
         // A null selected game is passed straight through to the library lookup.
@@ -161,23 +120,6 @@ public partial class MainViewModel : INotifyPropertyChanged
         };
 
         await dialog.ShowAsync();
-    }
-
-    private async Task DeletePreset(string presetName)
-    {
-        if (SelectedGame?.Name == null || string.IsNullOrWhiteSpace(presetName))
-        {
-            return;
-        }
-
-        try
-        {
-            _presetLibraryService.DeletePreset(SelectedGame.Name, presetName);
-        }
-        catch
-        {
-            // Ignore deletion errors; UI remains functional.
-        }
     }
 
     public async Task<string> SharePreset()
@@ -530,6 +472,7 @@ public partial class MainViewModel : INotifyPropertyChanged
                         // Trailing dots are dropped, so a manifest version "1.2." is displayed as
                         // "v1.2".
                         viewModelAddon.AvailableVersion = "v" + matchingVersion.Version.TrimEnd('.');
+                        viewModelAddon.DownloadUrl = matchingVersion.DownloadUrl;
                     }
 
                     // Prefer the latest repository addon description when the local config lacks one.
@@ -860,166 +803,6 @@ public partial class MainViewModel : INotifyPropertyChanged
         InitializeWithWindow.Initialize(picker, hwnd);
         var file = await picker.PickSingleFileAsync();
         return file?.Path;
-    }
-
-    /// <summary>
-    /// Adds or manually registers an unsupported Unreal Engine game, reusing the
-    /// Custom Game properties dialog when Paks~mods is missing and persisting a manual
-    /// executable override otherwise.
-    /// </summary>
-    /// <param name="selectedExecutablePath">The user's picked file or directory.</param>
-    private async Task AddUnsupportedGameAsync(string selectedExecutablePath)
-    {
-        var addCandidate = new MarkAsUnsupportedGameDialog(selectedExecutablePath)
-        {
-            Title = "Select Game to Modify",
-            PrimaryButtonText = "Select",
-            CloseButtonText = "Cancel"
-        };
-        addCandidate.XamlRoot = XamlRoot;
-
-        var candidateResult = await addCandidate.ShowAsync();
-        if (candidateResult != ContentDialogResult.Primary)
-        {
-            return;
-        }
-
-        // Without Paks~mods, a custom game entry is created through the properties dialog.
-        // Otherwise the game is registered as a manual override.
-        if (!addCandidate.IsPaksModsDetected)
-        {
-            var newGamePath = await ShowFolderPickerDialog(
-                "Game Installation Path",
-                "Select the game install folder.\n\n" +
-                "For supported games, cancelling keeps the current folder.\n" +
-                "For unsupported games, the initial folder prompt is required.");
-            if (newGamePath == null)
-            {
-                return;
-            }
-
-            addCandidate.GameInstallPath = newGamePath;
-
-            var exeChoice = await ShowInfoAsync(
-                "Game Executable",
-                "Choose automatic or manual executable selection:\n\n" +
-                "Yes: Automatically detect executable in the selected folder\n" +
-                "No/Cancel: Select specific executable manually");
-            // Automatic detection leaves the override unset when nothing resolves, and the dialog
-            // continues with the candidate's own executable name.
-            if (exeChoice == MessageBoxResult.Yes)
-            {
-                var resolvedExe = GameExecutableResolver.ResolvePrimaryExecutable(
-                    new GameExecutableSearchOptions
-                    {
-                        InstallRootPath = newGamePath,
-                        ConfiguredExecutablePath = selectedExecutablePath,
-                        PreferredExecutableName = addCandidate.ExecutableName,
-                        Mode = GameExecutableSelectionMode.FastConfiguredLocations
-                    });
-                if (!string.IsNullOrEmpty(resolvedExe))
-                {
-                    addCandidate.ManualExecutableOverride = resolvedExe;
-                    addCandidate.ExecutableName = Path.GetFileName(resolvedExe);
-                }
-            }
-            else
-            {
-                var manualExe = await ShowFilePickerDialog(
-                    "Choose Game Executable",
-                    "Select the game executable for your unsupported project.");
-                if (string.IsNullOrEmpty(manualExe))
-                {
-                    return;
-                }
-
-                addCandidate.ManualExecutableOverride = manualExe;
-                addCandidate.ExecutableName = Path.GetFileName(manualExe);
-            }
-
-            var dialog = new CustomGamePropertiesDialog
-            {
-                XamlRoot = XamlRoot
-            };
-
-            var populated = new CustomGame
-            {
-                Name = addCandidate.GameName,
-                DisplayName = addCandidate.GameName,
-                GameInstallPath = addCandidate.GameInstallPath,
-                ExecutableName = addCandidate.ExecutableName,
-            };
-            dialog.LoadCustomGameProperties(populated);
-
-            var propertiesResult = await dialog.ShowAsync();
-            if (propertiesResult != ContentDialogResult.Primary)
-            {
-                return;
-            }
-
-            var customGames = _dataService.LoadData<List<CustomGame>>("custom_unsupported_games.json");
-            // Entries are deduplicated by full install path, ignoring case. A re-added folder
-            // replaces its entry and keeps the previous name as OriginalGameName.
-            var existingIndex = customGames.FindIndex(g =>
-                string.Equals(
-                    Path.GetFullPath(g.GameInstallPath),
-                    Path.GetFullPath(newGamePath),
-                    StringComparison.OrdinalIgnoreCase));
-            var previousGameName = existingIndex >= 0 ? customGames[existingIndex].Name : null;
-            var updatedCustomGame = dialog.GetUpdatedCustomGame();
-
-            if (existingIndex >= 0)
-            {
-                customGames[existingIndex] = updatedCustomGame;
-            }
-            else
-            {
-                customGames.Add(updatedCustomGame);
-            }
-
-            _dataService.SaveData("custom_unsupported_games.json", customGames);
-
-            var selectedExecutable = dialog.GetSelectedExecutablePath();
-            var relativeExecutablePath = !string.IsNullOrWhiteSpace(selectedExecutable)
-                ? Path.GetRelativePath(newGamePath, selectedExecutable)
-                : null;
-
-            RefreshGames();
-            // Assumes RefreshGames orders custom games to match the saved list. A new entry is
-            // taken as the last game in the list.
-            var selectedIndex = existingIndex >= 0 ? existingIndex : Games.Count - 1;
-            if (selectedIndex >= 0 && selectedIndex < Games.Count)
-            {
-                SelectedGame = Games[selectedIndex];
-                SelectedGame.IsCustom = true;
-                SelectedGame.OriginalGameName = previousGameName ?? updatedCustomGame.Name;
-                if (!string.IsNullOrWhiteSpace(updatedCustomGame.GameInstallPath))
-                {
-                    SelectedGame.Path = updatedCustomGame.GameInstallPath;
-                }
-
-                if (!string.IsNullOrWhiteSpace(relativeExecutablePath))
-                {
-                    SelectedGame.Config.exe_path = relativeExecutablePath;
-                }
-
-                if (!string.IsNullOrWhiteSpace(updatedCustomGame.ExecutableName))
-                {
-                    SelectedGame.Config.executable_name = updatedCustomGame.ExecutableName;
-                }
-            }
-
-            HeaderGameChanged?.Invoke(this, SelectedGame);
-            return;
-        }
-
-        // Paks~mods already exists — register a manual override and refresh.
-        await OverrideGamePath(new Game
-        {
-            Name = addCandidate.GameName,
-            Path = addCandidate.GameInstallPath,
-            Config = UnsupportedGameLayout.BuildUnrealProgramConfig()
-        });
     }
 
     private static string DetectManualGamePlatform(string executablePath)

@@ -141,7 +141,7 @@ namespace MineTec.ViewModels
                     VersionInfo result = await _updateService.CheckForAppUpdate();
                     if (result != null)
                     {
-                        await ShowUpdateDialog(result);
+                        await ShowUpdateAvailableDialog(result);
                     }
                     else
                     {
@@ -235,7 +235,7 @@ namespace MineTec.ViewModels
                     // version list is not reloaded.
                     if (result != null)
                     {
-                        await ShowUpdateDialog(result);
+                        await ShowUpdateAvailableDialog(result);
                         return;
                     }
 

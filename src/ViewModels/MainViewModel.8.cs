@@ -42,23 +42,6 @@ namespace MineTec.ViewModels
             }
         }
 
-        /// <summary>
-        /// Unlike the async void variant, this one neither checks XamlRoot nor catches, so errors
-        /// reach the awaiting caller.
-        /// </summary>
-        private static async Task ShowManualGameError(string title, string message)
-        {
-            var dialog = new Microsoft.UI.Xaml.Controls.ContentDialog
-            {
-                Title = title,
-                Content = message,
-                CloseButtonText = "OK",
-                XamlRoot = App.MainWindow.Content.XamlRoot
-            };
-
-            await dialog.ShowAsync();
-        }
-
         private async Task ShowPathValidationSummary()
         {
             // Nothing is shown unless path issues were recorded and the window is ready to host a
@@ -289,7 +272,7 @@ namespace MineTec.ViewModels
             // everything unchanged.
             if (result != Microsoft.UI.Xaml.Controls.ContentDialogResult.Primary) return;
 
-            await DownloadAndInstallUpdate(version);
+            await DownloadUpdateAsync(version);
         }
 
         private async Task RemoveAddon(GameAddon addon)
@@ -320,7 +303,7 @@ namespace MineTec.ViewModels
                     return;
                 }
 
-                var removeSuccessful = await _modManagerService.UninstallAddonAsync(addon);
+                var removeSuccessful = await _modService.UninstallAddon(SelectedGame, addon);
                 
                 if (removeSuccessful)
                 {
@@ -334,7 +317,7 @@ namespace MineTec.ViewModels
                     
                     // The mod list is refreshed only after a successful removal and after the user
                     // closes the completion dialog.
-                    await RefreshModsAsync();
+                    await LoadAddonsAsync();
                 }
                 else
                 {
