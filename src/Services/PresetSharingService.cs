@@ -15,10 +15,12 @@ namespace MineTec.Services
     public class PresetSharingService
     {
         private readonly HttpClient _httpClient;
-        private const string API_BASE_URL = "https://presets.example/prod";
+        private readonly string API_BASE_URL;
 
         public PresetSharingService()
         {
+            // MINETEC_PRESETS_URL points sharing at another server, such as the stub server.
+            API_BASE_URL = Environment.GetEnvironmentVariable("MINETEC_PRESETS_URL") ?? "https://presets.example/prod";
             _httpClient = new HttpClient();
             _httpClient.DefaultRequestHeaders.Add("User-Agent", "MineTec/1.0");
         }
