@@ -2,6 +2,7 @@ using Microsoft.UI.Xaml.Data;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using MineTec.Models;
 
 namespace MineTec.Converters
@@ -64,7 +65,8 @@ namespace MineTec.Converters
                     }
                 }
 
-                return values;
+                // A Min of -1, or a special -1 inside the range, is listed once.
+                return values.Distinct().ToList();
             }
 
             return new List<string>();
