@@ -11,8 +11,8 @@ public class ConfigServiceTests : IDisposable
     private readonly string _configPath;
     private readonly ConfigService _service = new(new FullPaths());
 
-    // PathResolutionService turns every separator into a backslash, which only Windows reads; for paths
-    // without links it gives the full path, as this does.
+    // PathResolutionService turns every separator into a backslash, which only Windows reads; for
+    // paths without links it gives the full path, as this does.
     private sealed class FullPaths : IPathResolutionService
     {
         public string ResolvePath(string path) => Path.GetFullPath(path);
