@@ -9,20 +9,7 @@ public class ConfigServiceTests : IDisposable
     private readonly string _root = Directory.CreateTempSubdirectory("minetec-config-").FullName;
     private readonly string _configDirectory;
     private readonly string _configPath;
-    private readonly ConfigService _service = new(new FullPaths());
-
-    // PathResolutionService turns every separator into a backslash, which only Windows reads; for
-    // paths without links it gives the full path, as this does.
-    private sealed class FullPaths : IPathResolutionService
-    {
-        public string ResolvePath(string path) => Path.GetFullPath(path);
-        public bool IsReparsePoint(string path) => false;
-        public bool ExistsResolved(string path, bool isDirectory = true) => Path.Exists(path);
-        public string NormalizePath(string path) => Path.GetFullPath(path);
-        public string GetLinkTarget(string path) => path;
-        public bool IsWritable(string path) => true;
-        public void ClearCache() { }
-    }
+    private readonly ConfigService _service = new();
 
     public ConfigServiceTests()
     {
