@@ -207,8 +207,8 @@ namespace MineTec.Services
         }
 
         /// <summary>
-        /// Normalizes a file system path by converting all separators to backslashes and
-        /// removing trailing separators.
+        /// Normalizes a file system path by converting all separators to the platform's own
+        /// (backslashes on Windows) and removing trailing separators.
         /// </summary>
         /// <param name="path">The path to normalize.</param>
         /// <returns>The normalized path with consistent separators.</returns>
@@ -222,12 +222,12 @@ namespace MineTec.Services
                 // Normalize to full path
                 var normalized = Path.GetFullPath(path);
                 
-                // Convert all separators to backslashes
-                normalized = normalized.Replace('/', '\\');
+                // Convert all separators to the platform's own (backslashes on Windows)
+                normalized = normalized.Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar);
                 
                 // Remove trailing separator (unless it's the root)
-                if (normalized.Length > 3 && normalized.EndsWith('\\'))
-                    normalized = normalized.TrimEnd('\\');
+                if (normalized.Length > 3 && normalized.EndsWith(Path.DirectorySeparatorChar))
+                    normalized = normalized.TrimEnd(Path.DirectorySeparatorChar);
                 
                 return normalized;
             }
