@@ -49,6 +49,19 @@ namespace MineTec.Services
         /// </summary>
         public PathResolutionLog PathIssues { get; } = new();
 
+        /// <summary>
+        /// The Epic launcher's app name of a game, from the manifest installed in the game's folder.
+        /// </summary>
+        public string? FindEpicAppName(Game game)
+        {
+            if (string.IsNullOrWhiteSpace(_epicDataRoot) || string.IsNullOrWhiteSpace(game.Path))
+                return null;
+            return EpicInstallationDiscovery.Discover(_epicDataRoot, path => _pathService.ResolvePath(path)!, LogService.LogInfo)
+                .FirstOrDefault(installation => string.Equals(
+                    Path.GetFullPath(installation.InstallLocation), Path.GetFullPath(game.Path), StringComparison.OrdinalIgnoreCase))
+                ?.AppName;
+        }
+
         public List<Game> DetectGames()
         {
             PathIssues.Clear();

@@ -658,7 +658,7 @@ public partial class MainViewModel : INotifyPropertyChanged
 
             bool isInstalled;
             bool hasAnyComponent;
-            string ue4ssPath;
+            string? ue4ssPath;
             (isInstalled, hasAnyComponent, ue4ssPath) = _gameDetectionService.CheckNorviViaComponents(game, game.Name);
             game.UpdateNorviViaStatus(isInstalled, hasAnyComponent);
 

@@ -318,7 +318,7 @@ namespace MineTec.ViewModels
             IsLoading = true;
             try
             {
-                var detected = await Task.Run(DetectGames);
+                var detected = await Task.Run(_gameDetectionService.DetectGames);
                 ApplyDetectedGames(detected);
 
                 var lastGameKey = _dataService.LoadData<UserPreferences>("preferences.json").LastSelectedGameKey;
@@ -352,7 +352,7 @@ namespace MineTec.ViewModels
             try
             {
                 var selectedKey = SelectedGame?.Name;
-                ApplyDetectedGames(DetectGames());
+                ApplyDetectedGames(_gameDetectionService.DetectGames());
                 if (selectedKey != null)
                     SelectedGame = _allGames.FirstOrDefault(game => game.Name == selectedKey);
             }
@@ -364,14 +364,6 @@ namespace MineTec.ViewModels
             {
                 IsLoading = false;
             }
-        }
-
-        private List<Game> DetectGames()
-        {
-            // The catalogue is read again first, so game data downloaded since the last pass
-            // counts.
-            GameDatabase.ReloadGameData();
-            return _gameDetectionService.DetectGames();
         }
 
         private void ApplyDetectedGames(IEnumerable<Game> detected)
@@ -560,8 +552,7 @@ namespace MineTec.ViewModels
         /// </summary>
         private string? GetEpicAppId()
         {
-            var installation = _gameDetectionService.FindEpicInstallation(SelectedGame);
-            return installation?.AppName ?? SelectedGame?.Name;
+            return (SelectedGame == null ? null : _gameDetectionService.FindEpicAppName(SelectedGame)) ?? SelectedGame?.Name;
         }
 
         /// <summary>
