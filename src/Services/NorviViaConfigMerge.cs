@@ -106,6 +106,7 @@ public static class NorviViaConfigMerge
     private static string GetInlineComment(string value)
     {
         int index = value.IndexOf(InlineCommentMarker, StringComparison.Ordinal);
-        return index > 0 ? value.Substring(index) : string.Empty;
+        // The comment keeps the spacing that separates it from the value.
+        return index > 0 ? value.Substring(value.Substring(0, index).TrimEnd().Length) : string.Empty;
     }
 }

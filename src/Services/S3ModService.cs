@@ -18,6 +18,12 @@ namespace MineTec.Services
         private readonly HttpClient _httpClient;
         private const string CloudFrontBase = "https://cdn.example";
 
+        /// <summary>
+        /// The host of the manifests and downloads: MINETEC_CDN_URL when set (read per instance),
+        /// otherwise the CDN.
+        /// </summary>
+        public string CdnUrl { get; } = Environment.GetEnvironmentVariable("MINETEC_CDN_URL")?.TrimEnd('/') ?? CloudFrontBase;
+
         public S3ModService()
         {
             _httpClient = new HttpClient();
@@ -37,7 +43,7 @@ namespace MineTec.Services
             {
                 // Add-ons and mods come from separate manifests with the same shape.
                 var manifestName = isAddon ? "addons_manifest" : "mods_manifest";
-                var manifestUrl = $"{CloudFrontBase}/{manifestName}.json";
+                var manifestUrl = $"{CdnUrl}/{manifestName}.json";
                 var json = await _httpClient.GetStringAsync(manifestUrl);
                 using var doc = JsonDocument.Parse(json);
                 var root = doc.RootElement;
@@ -62,6 +68,7 @@ namespace MineTec.Services
                                GameKey = gameKey,
                                LastModified = DateTime.Parse(file.GetProperty("updated").GetString() ?? DateTime.MinValue.ToString()),
                                Size = file.GetProperty("size").GetInt64(),
+                               Description = file.TryGetProperty("description", out var description) ? description.GetString() : null,
                                Version = ExtractVersionFromFileName(file.GetProperty("filename").GetString() ?? "")
                            })
                            .OrderByDescending(m => m.LastModified)
