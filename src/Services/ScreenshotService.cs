@@ -37,9 +37,20 @@ namespace MineTec.Services
 
         public async Task CaptureElementToClipboard(FrameworkElement element)
         {
+            var dataPackage = new DataPackage();
+            dataPackage.SetBitmap(RandomAccessStreamReference.CreateFromStream(await RenderElementToPngStream(element)));
+            Clipboard.SetContent(dataPackage);
+        }
+
+        /// <summary>
+        /// A scaled width of 0 renders the element at its own size; any other width scales the
+        /// height with it.
+        /// </summary>
+        internal async Task<IRandomAccessStream> RenderElementToPngStream(FrameworkElement element, int scaledWidth = 0)
+        {
             var renderTargetBitmap = new RenderTargetBitmap();
             // RenderAsync needs the element to be in the live visual tree and already laid out.
-            await renderTargetBitmap.RenderAsync(element);
+            await renderTargetBitmap.RenderAsync(element, scaledWidth, 0);
 
             // Pixels come back as premultiplied BGRA8, which matches the format given to
             // CreateCopyFromBuffer.
@@ -52,12 +63,17 @@ namespace MineTec.Services
                 renderTargetBitmap.PixelWidth,
                 renderTargetBitmap.PixelHeight);
 
-            var dataPackage = new DataPackage();
-            dataPackage.SetBitmap(RandomAccessStreamReference.CreateFromStream(await ConvertSoftwareBitmapToStream(softwareBitmap)));
-            Clipboard.SetContent(dataPackage);
+            return await ConvertSoftwareBitmapToStream(softwareBitmap);
         }
 
         public async Task CaptureCompactConfigToClipboard(IEnumerable<ConfigSetting> settings, string gameName)
+        {
+            var dataPackage = new DataPackage();
+            dataPackage.SetBitmap(RandomAccessStreamReference.CreateFromStream(await RenderCompactConfigToPngStream(settings, gameName)));
+            Clipboard.SetContent(dataPackage);
+        }
+
+        internal async Task<IRandomAccessStream> RenderCompactConfigToPngStream(IEnumerable<ConfigSetting> settings, string gameName, int scaledWidth = 0)
         {
             var compactElement = CreateCompactConfigElement(settings, gameName);
             // The card must be hosted in the window's visual tree before RenderTargetBitmap can
@@ -86,7 +102,7 @@ namespace MineTec.Services
 
             try
             {
-                await CaptureElementToClipboard(compactElement);
+                return await RenderElementToPngStream(compactElement, scaledWidth);
             }
             finally
             {
@@ -177,7 +193,7 @@ namespace MineTec.Services
             // Calculate the actual height needed
             compactElement.Measure(new Size(cardWidth, CompactScreenshotMaxHeight));
             // The height is fixed to the measured size so the host Grid in
-            // CaptureCompactConfigToClipboard gets a finite Height.
+            // RenderCompactConfigToPngStream gets a finite Height.
             compactElement.Height = compactElement.DesiredSize.Height;
             compactElement.Arrange(new Rect(0, 0, cardWidth, compactElement.DesiredSize.Height));
 
