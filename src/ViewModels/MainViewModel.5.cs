@@ -88,10 +88,9 @@ namespace MineTec.ViewModels
 
                             if (text != null)
                             {
-                                // Published versions are matched against the add-on file name
-                                // after trailing dots are removed, so "name." and "name" count as
-                                // the same entry.
-                                ModVersion modVersion2 = result.FirstOrDefault((ModVersion v) => v.Version.TrimEnd('.') == item.FileName);
+                                // The published archive is found by its file name, as the add-on
+                                // list finds it.
+                                ModVersion modVersion2 = result.FirstOrDefault((ModVersion v) => ModVersionService.MatchesAddonName(v.FileName, game.Name, item.FileName));
                                 if (modVersion2 != null)
                                 {
                                     string text2 = "v" + modVersion2.Version.TrimEnd('.');

@@ -86,6 +86,8 @@ namespace MineTec.ViewModels
             _sharingService = new PresetSharingService();
             _updateService = new UpdateService();
             _modService = new ModInstallService();
+            // The service shows its transfer and notice dialogs on the page.
+            _modService.XamlRootProvider = () => XamlRoot ?? App.MainWindow?.Content?.XamlRoot;
             _gameDetectionService = new GameDetectionService();
             _guidanceService = new GuidanceService();
 
