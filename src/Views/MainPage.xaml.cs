@@ -150,11 +150,6 @@ public sealed partial class MainPage : Page
         await new FaqDialog { XamlRoot = XamlRoot }.ShowAsync();
     }
 
-    private void RescanGames_Click(object sender, RoutedEventArgs e)
-    {
-        ViewModel.RefreshGames();
-    }
-
     private void NotDetectedGamesList_ItemClick(object sender, ItemClickEventArgs e)
     {
         ViewModel.BrowseForManualGameCommand.Execute(e.ClickedItem);
