@@ -491,7 +491,13 @@ namespace MineTec.Services
         private async Task<bool> WithTransferDialogAsync(string fileName, bool download,
             Func<IProgress<ArchiveTransferProgress>, CancellationToken, Task<bool>> work)
         {
-            var dialog = new ArchiveTransferDialog(fileName, XamlRootProvider()!);
+            // As with the notice dialogs, nothing is shown without a XamlRoot to host the dialog;
+            // the work runs on its own.
+            var xamlRoot = XamlRootProvider();
+            if (xamlRoot == null)
+                return await work(new Progress<ArchiveTransferProgress>(), CancellationToken.None);
+
+            var dialog = new ArchiveTransferDialog(fileName, xamlRoot);
             var stage = download ? ArchiveTransferStage.Downloading : ArchiveTransferStage.Extracting;
             if (download)
             {

@@ -177,6 +177,11 @@ namespace MineTec.ViewModels
                     // The next save will record any keys that could not be persisted now.
                 }
             }
+
+            foreach (var setting in ConfigSettings)
+            {
+                setting.IsNew = _newSettingsTracker.IsNew(SelectedGame.Name, setting.Key);
+            }
         }
 
         /// <summary>

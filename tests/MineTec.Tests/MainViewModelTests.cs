@@ -1,0 +1,201 @@
+using MineTec.Data;
+using MineTec.Models;
+using MineTec.Services;
+using MineTec.ViewModels;
+using Xunit;
+
+namespace MineTec.Tests;
+
+/// <summary>
+/// The jobs that run through the main view model, built as the program builds it, on games the
+/// user added by hand (manual_games.json) to a catalogue the test writes, with the stub server as
+/// CDN. Only paths that open no dialog are taken.
+/// </summary>
+[Collection("stub server")]
+public sealed class MainViewModelTests : IDisposable
+{
+    private const string ConfigFolder = ModInstallServiceTests.ConfigFolder;
+    private static readonly string[] DataFiles =
+    [
+        "gamedata.json", "preferences.json", "manual_games.json", "known_config_settings.json",
+        "saved_game_presets.json", "install_registry.json", "addon_registry.json"
+    ];
+
+    private readonly StubServerFixture _server;
+    private readonly string _root = Directory.CreateTempSubdirectory("minetec-vm-").FullName;
+    private readonly DataPersistenceService _data = new();
+
+    public MainViewModelTests(StubServerFixture server)
+    {
+        _server = server;
+        File.WriteAllText(_data.GetDataPath("gamedata.json"), """
+            {
+              "SupportedGames": {
+                "Alpha": { "game_name": "Alpha", "ue_game_path": "Alpha" },
+                "Beta": { "game_name": "Beta", "ue_game_path": "Beta" },
+                "Gamma": { "game_name": "Gamma", "ue_game_path": "Gamma", "addons": [ { "Name": "RTX", "FileName": "RTX" } ] }
+              }
+            }
+            """);
+        // Persistent highlighting needs no timer, and every first-time explanation is seen.
+        _data.SaveData("preferences.json", new UserPreferences
+        {
+            SettingHighlightDurationSeconds = -1,
+            Guidance = new FirstTimeGuidance
+            {
+                HasSeenInstallModGuidance = true, HasSeenAddonInstallGuidance = true, HasSeenSavePresetGuidance = true
+            }
+        });
+        _data.SaveData("manual_games.json", new[] { "Alpha", "Beta", "Gamma" }.ToDictionary(key => key, key => Path.Combine(_root, key)));
+
+        InstallGame("Alpha", ["Quality=Low", "Sharpness=0.5", "EnableKeybinds=Off"],
+            QualitySetting.Concat(["Sharpness.Type=numeric", "Sharpness.Min=0", "Sharpness.Max=1", "Sharpness.Step=0.1"]));
+        InstallGame("Beta", ["Quality=Medium", "EnableKeybinds=Off"], QualitySetting);
+        Directory.CreateDirectory(Win64("Gamma"));
+        File.WriteAllText(Executable("Gamma"), "");
+    }
+
+    public void Dispose()
+    {
+        // A missing catalogue leaves the loaded one in place, so an empty one is loaded first.
+        File.WriteAllText(_data.GetDataPath("gamedata.json"), "{}");
+        GameDatabase.ReloadGameData();
+        foreach (var file in DataFiles)
+            File.Delete(_data.GetDataPath(file));
+        Directory.Delete(_root, true);
+    }
+
+    private static readonly string[] QualitySetting =
+    [
+        "Quality.Comment=Render quality", "Quality.Type=options", "Quality.Values=Low,Medium,High", "Quality.Default=Medium",
+        "EnableKeybinds.Type=boolean", "EnableKeybinds.Values=On,Off"
+    ];
+
+    private string Win64(string key) => Path.Combine(_root, key, key, "Binaries", "Win64");
+    private string Executable(string key) => Path.Combine(Win64(key), $"{key}-Win64-Shipping.exe");
+    private string Config(string key, string file = "NorviViaConfig.ini") => Path.Combine(Win64(key), ConfigFolder, file);
+
+    private void InstallGame(string key, string[] values, IEnumerable<string> parser)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(Config(key))!);
+        File.WriteAllText(Executable(key), "");
+        File.WriteAllLines(Config(key), ["; NorviVia", "[Settings]", .. values]);
+        File.WriteAllLines(Config(key, "NorviViaConfig.default"), ["[Settings]", .. values]);
+        File.WriteAllLines(Config(key, "parser_friendly_settings.ini"), parser);
+        var mods = Path.Combine(_root, key, key, "Content", "Paks", "~mods");
+        Directory.CreateDirectory(mods);
+        File.WriteAllText(Path.Combine(mods, $"NorviVia_{key}.pak"), "");
+    }
+
+    private static MainViewModel Open(string gameKey)
+    {
+        var viewModel = new MainViewModel();
+        viewModel.RefreshGames();
+        viewModel.SelectedGame = viewModel.Games.Single(game => game.Name == gameKey);
+        return viewModel;
+    }
+
+    private static ConfigSetting Setting(MainViewModel viewModel, string key) => viewModel.ConfigSettings.Single(s => s.Key == key);
+
+    private string[] Values(string key) => File.ReadAllLines(Config(key)).Where(line => line.Contains('=')).ToArray();
+
+    [Fact]
+    public void Selecting_a_game_groups_its_settings_the_search_narrows_them_and_an_edit_is_saved() => UiThread.Run(async () =>
+    {
+        var viewModel = Open("Alpha");
+
+        // EnableKeybinds belongs to System in the bundled categories; the rest fall into Other.
+        Assert.Equal(["System", "Other"], viewModel.StandardConfigCategories.Select(group => group.Name));
+        Assert.Equal(["EnableKeybinds", "Quality", "Sharpness"], viewModel.StandardSettings.Select(s => s.Key));
+
+        viewModel.ConfigSearchText = "sharp";
+        Assert.Equal("Sharpness", viewModel.StandardConfigCategories.Single().Settings.Single().Key);
+        Assert.Equal("1 of 3", viewModel.ConfigSearchSummary);
+        viewModel.ConfigSearchText = "no such setting";
+        Assert.True(viewModel.HasNoConfigSearchResults);
+        viewModel.ConfigSearchText = "";
+
+        Setting(viewModel, "Quality").Value = "High";
+        await UiThread.Until(() => Values("Alpha").Contains("Quality=High"));
+        Assert.Equal(["Quality=High", "Sharpness=0.5", "EnableKeybinds=Off"], Values("Alpha"));
+    });
+
+    [Fact]
+    public void A_setting_the_mod_adds_later_is_listed_in_the_new_settings_group() => UiThread.Run(() =>
+    {
+        var viewModel = Open("Alpha");
+        Assert.DoesNotContain(viewModel.StandardConfigCategories, group => group.Name == "New Settings");
+
+        File.AppendAllLines(Config("Alpha", "parser_friendly_settings.ini"), ["Bloom.Type=numeric", "Bloom.Default=0.2"]);
+        viewModel.RefreshConfigCommand.Execute(null);
+
+        var newSettings = viewModel.StandardConfigCategories.First();
+        Assert.Equal("New Settings", newSettings.Name);
+        Assert.True(Assert.Single(newSettings.Settings, s => s.Key == "Bloom").IsNew);
+        Assert.False(Setting(viewModel, "Quality").IsNew);
+        return Task.CompletedTask;
+    });
+
+    [Fact]
+    public void A_built_in_preset_and_a_wizard_configuration_are_applied_and_saved() => UiThread.Run(async () =>
+    {
+        File.WriteAllLines(Config("Alpha", "preset_high.ini"), ["Quality=High", "Sharpness=0.80"]);
+        File.WriteAllLines(Config("Alpha", "preset_low.ini"), ["Quality=Low", "Sharpness=0.1"]);
+        var viewModel = Open("Alpha");
+        Assert.Equal([MainViewModel.SavePresetAction, MainViewModel.ManageSavedPresetsAction, MainViewModel.ImportPresetAction, "low", "high"],
+            viewModel.AvailablePresets);
+
+        viewModel.ApplyPreset("high");
+        await UiThread.Until(() => Values("Alpha").Contains("Sharpness=0.8"));
+        Assert.Equal("High", Setting(viewModel, "Quality").Value);
+
+        // Reset to the shipped defaults, then the presets in order, then the wizard's own values;
+        // a value out of the setting's range is skipped.
+        viewModel.ApplyWizardConfiguration(true, ["high", "low"],
+            new Dictionary<string, string> { ["Sharpness"] = "5", ["quality"] = "medium" });
+        await UiThread.Until(() => Values("Alpha").Contains("Quality=Medium"));
+        Assert.Equal(["Quality=Medium", "Sharpness=0.1", "EnableKeybinds=Off"], Values("Alpha"));
+    });
+
+    [Fact]
+    public void A_saved_preset_is_restored_into_another_game_and_a_hotkey_applies_only_to_the_game_in_front() => UiThread.Run(async () =>
+    {
+        new GamePresetLibraryService(null).SavePreset("Alpha", "Alpha", "Crisp", "",
+            new Dictionary<string, string> { ["Quality"] = "High", ["Sharpness"] = "0.9" });
+        var viewModel = Open("Beta");
+        var preset = viewModel.GetAllSavedPresets().Single();
+
+        // Beta has no Sharpness, so only Quality comes across; the summary dialog that follows the
+        // save needs a window, which tests lack.
+        await Assert.ThrowsAnyAsync<Exception>(() => viewModel.RestoreSavedPreset(preset));
+        Assert.Equal(["Quality=High", "EnableKeybinds=Off"], Values("Beta"));
+
+        await viewModel.ApplyPresetHotkey(preset, Executable("Beta"));
+        Assert.Contains("Quality=Low", Values("Alpha"));
+        await viewModel.ApplyPresetHotkey(preset, Executable("Alpha"));
+        Assert.Equal(["Quality=High", "Sharpness=0.9", "EnableKeybinds=Off"], Values("Alpha"));
+    });
+
+    [Fact]
+    public void The_mod_and_an_add_on_are_installed_for_the_selected_game() => UiThread.Run(async () =>
+    {
+        ModInstallServiceTests.Publish(_server, "mods_manifest.json", ("Gamma_Ultra_v1.0.0.zip", ModInstallServiceTests.Zip(
+            ("NorviVia_P.pak", "pak"),
+            ($"{ConfigFolder}/NorviViaConfig.ini", "[Settings]\nQuality=High\n"),
+            ($"{ConfigFolder}/parser_friendly_settings.ini", string.Join('\n', QualitySetting)))));
+        ModInstallServiceTests.Publish(_server, "addons_manifest.json", ("Gamma_Ultra_RTX_v2.zip", ModInstallServiceTests.Zip(("RTX.pak", "rtx"))));
+        var viewModel = Open("Gamma");
+        Assert.True(viewModel.CanInstall);
+
+        viewModel.InstallModCommand.Execute(null);
+        await UiThread.Until(() => viewModel.SelectedGame!.HasNorviVia && !viewModel.IsLoading);
+        Assert.Equal("High", Setting(viewModel, "Quality").Value);
+        Assert.False(viewModel.CanInstall);
+
+        await UiThread.Until(() => viewModel.Addons.Count == 1);
+        viewModel.DownloadAddonCommand.Execute(viewModel.Addons[0]);
+        await UiThread.Until(() => viewModel.Addons.Count == 1 && viewModel.Addons[0].IsInstalled);
+        Assert.Equal("v2", viewModel.Addons[0].InstalledVersion);
+        Assert.True(File.Exists(Path.Combine(_root, "Gamma", "Gamma", "Content", "Paks", "~mods", "RTX.pak")));
+    });
+}
