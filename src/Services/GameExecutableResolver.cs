@@ -75,7 +75,7 @@ namespace MineTec.Services
                 return PickExecutable(ExecutableDirectoryLayout.GetDirectory(root, options.ExecutableDirectory), preferredName);
 
             var configuredPaths = new List<string?>();
-            if (IsGamePass(options.Platform))
+            if (GamePathService.IsGamePassPlatform(options.Platform))
                 configuredPaths.Add(options.GamePassExecutablePath);
             configuredPaths.Add(options.ConfiguredExecutablePath);
             foreach (var configured in configuredPaths.Where(path => !string.IsNullOrWhiteSpace(path)))
@@ -85,7 +85,7 @@ namespace MineTec.Services
                     return candidate;
             }
 
-            var platformFolders = IsGamePass(options.Platform) ? GamePassPlatformFolders : DesktopPlatformFolders;
+            var platformFolders = GamePathService.IsGamePassPlatform(options.Platform) ? GamePassPlatformFolders : DesktopPlatformFolders;
             foreach (var projectPath in GetProjectCandidates(root, options.UnrealProjectPath))
             {
                 foreach (var platformFolder in platformFolders)
@@ -114,7 +114,7 @@ namespace MineTec.Services
                 return ExecutableDirectoryLayout.InferInstallRoot(executablePath, options.ExecutableDirectory);
 
             var configuredPaths = new List<string?>();
-            if (IsGamePass(options.Platform))
+            if (GamePathService.IsGamePassPlatform(options.Platform))
                 configuredPaths.Add(options.GamePassExecutablePath);
             configuredPaths.Add(options.ConfiguredExecutablePath);
             foreach (var configured in configuredPaths.Where(path => !string.IsNullOrWhiteSpace(path)))
@@ -137,7 +137,7 @@ namespace MineTec.Services
                 return Path.GetDirectoryName(projectPath);
 
             // Game Pass keeps the project under the root's Content folder.
-            if (IsGamePass(options.Platform) &&
+            if (GamePathService.IsGamePassPlatform(options.Platform) &&
                 string.Equals(Path.GetFileName(installRoot), "Content", StringComparison.OrdinalIgnoreCase))
             {
                 installRoot = Path.GetDirectoryName(installRoot);
@@ -253,12 +253,6 @@ namespace MineTec.Services
                 : path.Replace('\\', Path.DirectorySeparatorChar)
                     .Replace('/', Path.DirectorySeparatorChar)
                     .Trim(Path.DirectorySeparatorChar);
-        }
-
-        private static bool IsGamePass(string? platform)
-        {
-            return string.Equals(platform, "GamePass", StringComparison.OrdinalIgnoreCase) ||
-                   string.Equals(platform, "Xbox", StringComparison.OrdinalIgnoreCase);
         }
     }
 }

@@ -421,7 +421,7 @@ namespace MineTec.Services
             return resolved ?? path;
         }
 
-        private static bool IsGamePassPlatform(string platform)
+        internal static bool IsGamePassPlatform(string platform)
         {
             return string.Equals(platform, "GamePass", StringComparison.OrdinalIgnoreCase) ||
                    string.Equals(platform, "Xbox", StringComparison.OrdinalIgnoreCase);

@@ -25,8 +25,7 @@ namespace MineTec.Services
         public async Task<List<ModVersion>> GetLast5VersionsAsync(string gameKey, string platform, string? prefix)
         {
             var versions = await _s3ModService.GetAvailableModsAsync(string.IsNullOrEmpty(prefix) ? gameKey : prefix);
-            bool gamePass = string.Equals(platform, "GamePass", StringComparison.OrdinalIgnoreCase) ||
-                            string.Equals(platform, "Xbox", StringComparison.OrdinalIgnoreCase);
+            bool gamePass = GamePathService.IsGamePassPlatform(platform);
             var platformVersions = versions
                 .Where(v => v.FileName.Contains(GamePassMarker, StringComparison.OrdinalIgnoreCase) == gamePass)
                 .ToList();

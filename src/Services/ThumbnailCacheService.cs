@@ -96,7 +96,7 @@ namespace MineTec.Services
             try
             {
                 var bytes = await _httpClient.GetByteArrayAsync(entry.url, cancellationToken);
-                if (!Convert.ToHexString(SHA256.HashData(bytes)).Equals(entry.sha256, StringComparison.OrdinalIgnoreCase))
+                if (!MatchesHash(bytes, entry.sha256))
                     return false;
                 Directory.CreateDirectory(_cacheFolder);
                 await File.WriteAllBytesAsync(localPath, bytes, cancellationToken);
@@ -112,13 +112,16 @@ namespace MineTec.Services
         {
             try
             {
-                return File.Exists(path) && Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(path))).Equals(sha256, StringComparison.OrdinalIgnoreCase);
+                return File.Exists(path) && MatchesHash(File.ReadAllBytes(path), sha256);
             }
             catch (Exception)
             {
                 return false;
             }
         }
+
+        private static bool MatchesHash(byte[] bytes, string sha256) =>
+            Convert.ToHexString(SHA256.HashData(bytes)).Equals(sha256, StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>
