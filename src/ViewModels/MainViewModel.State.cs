@@ -196,7 +196,9 @@ namespace MineTec.ViewModels
                 OnPropertyChanged(nameof(CanInstall));
                 OnPropertyChanged(nameof(CanUpdate));
                 OnPropertyChanged(nameof(ShowConfig));
-                LoadConfig();
+                // Another game's settings are a new list (its own rows, defaults and watcher),
+                // so the in-place refresh of LoadConfig is not used here.
+                ForceLoadConfig();
                 _ = LoadAddonsAsync();
                 if (value != null)
                     RememberSelectedGame(value.Name);

@@ -473,6 +473,9 @@ namespace MineTec.ViewModels
                     {
                         return;
                     }
+                    // The rows are rebuilt from the restored file so the preset lands on the
+                    // defaults rather than on the values the rows held before.
+                    ForceLoadConfig();
                 }
 
                 bool applyResult;

@@ -48,8 +48,7 @@ public sealed class MainViewModelTests : IDisposable
         });
         _data.SaveData("manual_games.json", new[] { "Alpha", "Beta", "Gamma" }.ToDictionary(key => key, key => Path.Combine(_root, key)));
 
-        InstallGame("Alpha", ["Quality=Low", "Sharpness=0.5", "EnableKeybinds=Off"],
-            QualitySetting.Concat(["Sharpness.Type=numeric", "Sharpness.Min=0", "Sharpness.Max=1", "Sharpness.Step=0.1"]));
+        InstallGame("Alpha", ["Quality=Low", "Sharpness=0.5", "EnableKeybinds=Off"], AlphaSettings);
         InstallGame("Beta", ["Quality=Medium", "EnableKeybinds=Off"], QualitySetting);
         Directory.CreateDirectory(Win64("Gamma"));
         File.WriteAllText(Executable("Gamma"), "");
@@ -70,6 +69,9 @@ public sealed class MainViewModelTests : IDisposable
         "Quality.Comment=Render quality", "Quality.Type=options", "Quality.Values=Low,Medium,High", "Quality.Default=Medium",
         "EnableKeybinds.Type=boolean", "EnableKeybinds.Values=On,Off"
     ];
+
+    private static readonly string[] AlphaSettings =
+        [.. QualitySetting, "Sharpness.Type=numeric", "Sharpness.Min=0", "Sharpness.Max=1", "Sharpness.Step=0.1"];
 
     private string Win64(string key) => Path.Combine(_root, key, key, "Binaries", "Win64");
     private string Executable(string key) => Path.Combine(Win64(key), $"{key}-Win64-Shipping.exe");
@@ -155,6 +157,35 @@ public sealed class MainViewModelTests : IDisposable
             new Dictionary<string, string> { ["Sharpness"] = "5", ["quality"] = "medium" });
         await UiThread.Until(() => Values("Alpha").Contains("Quality=Medium"));
         Assert.Equal(["Quality=Medium", "Sharpness=0.1", "EnableKeybinds=Off"], Values("Alpha"));
+    });
+
+    [Fact]
+    public void A_template_preset_starts_from_the_defaults() => UiThread.Run(async () =>
+    {
+        File.WriteAllLines(Config("Alpha"), ["[Settings]", "Quality=Low", "Sharpness=0.9", "EnableKeybinds=Off"]);
+        File.WriteAllLines(Config("Alpha", "preset_uplus_defaults.ini"), ["Quality=High"]);
+        var viewModel = Open("Alpha");
+
+        viewModel.ApplyPreset("uplus_recommended");
+        await UiThread.Until(() => Values("Alpha").Contains("Quality=High"));
+        Assert.Equal(["Quality=High", "Sharpness=0.5", "EnableKeybinds=Off"], Values("Alpha"));
+        Assert.Equal("0.5", Setting(viewModel, "Sharpness").Value);
+    });
+
+    [Fact]
+    public void Switching_to_a_game_with_the_same_settings_loads_its_defaults_and_watches_its_config() => UiThread.Run(async () =>
+    {
+        // EnableKeybinds is left out: its description override alone would force a full reload.
+        string[] settings = [.. QualitySetting.Take(4), .. AlphaSettings.Skip(QualitySetting.Length)];
+        InstallGame("Alpha", ["Quality=Low", "Sharpness=0.5"], settings);
+        InstallGame("Beta", ["Quality=Medium", "Sharpness=1.5"], settings);
+        var viewModel = Open("Alpha");
+
+        viewModel.SelectedGame = viewModel.Games.Single(game => game.Name == "Beta");
+        Assert.Equal("1.5", Setting(viewModel, "Sharpness").DefaultValue);
+
+        File.WriteAllLines(Config("Beta"), ["[Settings]", "Quality=High", "Sharpness=1.5"]);
+        await UiThread.Until(() => Setting(viewModel, "Quality").Value == "High");
     });
 
     [Fact]
