@@ -101,7 +101,11 @@ namespace MineTec.Services
                 return Task.FromResult(false);
             }
 
-            DeleteFiles(game, metadata.InstalledFiles);
+            // ConfigService writes a config_modified marker beside the config after an edit; it
+            // is not on record, so it goes first here and leaves no folder of the mod behind.
+            var configFolder = Path.GetDirectoryName(game.GetConfigPath());
+            var marker = configFolder == null ? null : Path.Combine(configFolder, "config_modified");
+            DeleteFiles(game, marker != null && File.Exists(marker) ? [marker, .. metadata.InstalledFiles] : metadata.InstalledFiles);
             metadata.InstalledFiles.RemoveAll(file => !File.Exists(file));
             if (metadata.InstalledFiles.Count == 0)
             {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using MineTec.Models;
 
@@ -48,12 +49,15 @@ namespace MineTec.Services
 
         /// <summary>
         /// Whether an addon_registry.json Version (the installed archive's file name) names the
-        /// catalogue add-on, whose FileName is part of its archives' names.
+        /// catalogue add-on, whose FileName is a whole part of its archives' names: it starts the
+        /// name or follows a '_', and ends at the version part ("_v1"), the extension or the end.
+        /// So "Bloom" names "Game_Ultra_Bloom_v1.zip" but not "Game_Ultra_Bloom_HQ_v3.zip".
         /// </summary>
         public static bool VersionMatchesAddon(string? registryVersion, string? addonFileName)
         {
             return !string.IsNullOrEmpty(registryVersion) && !string.IsNullOrEmpty(addonFileName) &&
-                   registryVersion.Contains(addonFileName, StringComparison.OrdinalIgnoreCase);
+                   Regex.IsMatch(registryVersion, $@"(?:^|_){Regex.Escape(addonFileName)}(?:_v\d|\.[^.]*$|$)",
+                       RegexOptions.IgnoreCase);
         }
 
         /// <summary>

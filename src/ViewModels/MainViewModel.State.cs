@@ -368,6 +368,11 @@ namespace MineTec.ViewModels
             {
                 IsLoading = false;
             }
+
+            // The games are new objects, so their cached thumbnails and update flags are set again
+            // as at start.
+            SyncThumbnailsInBackground();
+            _ = CheckAllGamesForUpdatesAsync();
         }
 
         private void ApplyDetectedGames(IEnumerable<Game> detected)

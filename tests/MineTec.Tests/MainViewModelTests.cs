@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using MineTec.Data;
 using MineTec.Models;
 using MineTec.Services;
@@ -18,7 +19,7 @@ public sealed class MainViewModelTests : IDisposable
     private static readonly string[] DataFiles =
     [
         "gamedata.json", "preferences.json", "manual_games.json", "known_config_settings.json",
-        "saved_game_presets.json", "install_registry.json", "addon_registry.json"
+        "saved_game_presets.json", "install_registry.json", "addon_registry.json", "thumbnails_manifest.json"
     ];
 
     private readonly StubServerFixture _server;
@@ -33,7 +34,9 @@ public sealed class MainViewModelTests : IDisposable
               "SupportedGames": {
                 "Alpha": { "game_name": "Alpha", "ue_game_path": "Alpha" },
                 "Beta": { "game_name": "Beta", "ue_game_path": "Beta" },
-                "Gamma": { "game_name": "Gamma", "ue_game_path": "Gamma", "addons": [ { "Name": "RTX", "FileName": "RTX" } ] }
+                "Gamma": { "game_name": "Gamma", "ue_game_path": "Gamma", "addons": [ { "Name": "RTX", "FileName": "RTX" } ] },
+                "Delta": { "game_name": "Delta", "ue_game_path": "Delta",
+                  "addons": [ { "Name": "Bloom", "FileName": "Bloom" }, { "Name": "Bloom HQ", "FileName": "Bloom_HQ" } ] }
               }
             }
             """);
@@ -46,12 +49,15 @@ public sealed class MainViewModelTests : IDisposable
                 HasSeenInstallModGuidance = true, HasSeenAddonInstallGuidance = true, HasSeenSavePresetGuidance = true
             }
         });
-        _data.SaveData("manual_games.json", new[] { "Alpha", "Beta", "Gamma" }.ToDictionary(key => key, key => Path.Combine(_root, key)));
+        _data.SaveData("manual_games.json", new[] { "Alpha", "Beta", "Gamma", "Delta" }.ToDictionary(key => key, key => Path.Combine(_root, key)));
 
         InstallGame("Alpha", ["Quality=Low", "Sharpness=0.5", "EnableKeybinds=Off"], AlphaSettings);
         InstallGame("Beta", ["Quality=Medium", "EnableKeybinds=Off"], QualitySetting);
-        Directory.CreateDirectory(Win64("Gamma"));
-        File.WriteAllText(Executable("Gamma"), "");
+        foreach (var key in new[] { "Gamma", "Delta" })
+        {
+            Directory.CreateDirectory(Win64(key));
+            File.WriteAllText(Executable(key), "");
+        }
     }
 
     public void Dispose()
@@ -61,6 +67,8 @@ public sealed class MainViewModelTests : IDisposable
         GameDatabase.ReloadGameData();
         foreach (var file in DataFiles)
             File.Delete(_data.GetDataPath(file));
+        if (Directory.Exists(_data.GetDataPath("Thumbnails")))
+            Directory.Delete(_data.GetDataPath("Thumbnails"), true);
         Directory.Delete(_root, true);
     }
 
@@ -207,13 +215,16 @@ public sealed class MainViewModelTests : IDisposable
         Assert.Equal(["Quality=High", "Sharpness=0.9", "EnableKeybinds=Off"], Values("Alpha"));
     });
 
-    [Fact]
-    public void The_mod_and_an_add_on_are_installed_for_the_selected_game() => UiThread.Run(async () =>
-    {
+    private void PublishGammaMod() =>
         ModInstallServiceTests.Publish(_server, "mods_manifest.json", ("Gamma_Ultra_v1.0.0.zip", ModInstallServiceTests.Zip(
             ("NorviVia_P.pak", "pak"),
             ($"{ConfigFolder}/NorviViaConfig.ini", "[Settings]\nQuality=High\n"),
             ($"{ConfigFolder}/parser_friendly_settings.ini", string.Join('\n', QualitySetting)))));
+
+    [Fact]
+    public void The_mod_and_an_add_on_are_installed_for_the_selected_game() => UiThread.Run(async () =>
+    {
+        PublishGammaMod();
         ModInstallServiceTests.Publish(_server, "addons_manifest.json", ("Gamma_Ultra_RTX_v2.zip", ModInstallServiceTests.Zip(("RTX.pak", "rtx"))));
         var viewModel = Open("Gamma");
         Assert.True(viewModel.CanInstall);
@@ -228,5 +239,53 @@ public sealed class MainViewModelTests : IDisposable
         await UiThread.Until(() => viewModel.Addons.Count == 1 && viewModel.Addons[0].IsInstalled);
         Assert.Equal("v2", viewModel.Addons[0].InstalledVersion);
         Assert.True(File.Exists(Path.Combine(_root, "Gamma", "Gamma", "Content", "Paks", "~mods", "RTX.pak")));
+    });
+
+    [Fact]
+    public void After_a_settings_edit_the_uninstall_leaves_no_mod_folder_and_offers_the_install_again() => UiThread.Run(async () =>
+    {
+        PublishGammaMod();
+        var viewModel = Open("Gamma");
+        viewModel.InstallModCommand.Execute(null);
+        await UiThread.Until(() => viewModel.SelectedGame!.HasNorviVia && !viewModel.IsLoading);
+        Setting(viewModel, "Quality").Value = "Low";
+        await UiThread.Until(() => File.Exists(Config("Gamma", "config_modified")));
+
+        await viewModel.UninstallModAsync();
+        Assert.True(viewModel.CanInstall);
+        Assert.False(Directory.Exists(Path.Combine(Win64("Gamma"), "ue4ss")));
+    });
+
+    [Fact]
+    public void Add_ons_whose_names_share_a_prefix_each_get_their_own_archive() => UiThread.Run(async () =>
+    {
+        ModInstallServiceTests.Publish(_server, "addons_manifest.json",
+            ("Delta_Ultra_Bloom_v1.zip", ModInstallServiceTests.Zip(("Bloom.pak", "bloom"))),
+            ("Delta_Ultra_Bloom_HQ_v3.zip", ModInstallServiceTests.Zip(("Bloom_HQ.pak", "hq"))));
+        var viewModel = Open("Delta");
+        GameAddon Addon(string name) => viewModel.Addons.Single(addon => addon.Name == name);
+        await UiThread.Until(() => viewModel.Addons.Count == 2);
+        Assert.Equal(["v1", "v3"], new[] { Addon("Bloom").AvailableVersion, Addon("Bloom HQ").AvailableVersion });
+
+        viewModel.DownloadAddonCommand.Execute(Addon("Bloom"));
+        await UiThread.Until(() => viewModel.Addons.Count == 2 && Addon("Bloom").IsInstalled);
+        Assert.Equal("v1", Addon("Bloom").InstalledVersion);
+        Assert.False(Addon("Bloom HQ").IsInstalled);
+        Assert.False(File.Exists(Path.Combine(_root, "Delta", "Delta", "Content", "Paks", "~mods", "Bloom_HQ.pak")));
+    });
+
+    [Fact]
+    public void Refreshed_games_get_their_cached_thumbnails() => UiThread.Run(async () =>
+    {
+        byte[] image = [1, 2, 3];
+        _server.WriteFile("thumbs/Alpha.jpg", image);
+        _server.WriteFile("thumbnails_manifest.json", $$"""
+            {"thumbnails":[{"filename":"Alpha.jpg","url":"{{_server.BaseAddress}}/thumbs/Alpha.jpg","sha256":"{{Convert.ToHexString(SHA256.HashData(image))}}"}]}
+            """);
+        var viewModel = Open("Alpha");
+
+        viewModel.RefreshGames();
+        var alpha = viewModel.Games.Single(game => game.Name == "Alpha");
+        await UiThread.Until(() => alpha.ThumbnailPath == new Uri(_data.GetDataPath(Path.Combine("Thumbnails", "Alpha.jpg"))).AbsoluteUri);
     });
 }

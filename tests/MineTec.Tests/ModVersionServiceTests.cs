@@ -45,5 +45,9 @@ public sealed class ModVersionServiceTests(StubServerFixture server)
         Assert.False(ModVersionService.MatchesAddonName(addon.FileName, "OtherGame", "RTX"));
         Assert.True(ModVersionService.VersionMatchesAddon("TestGame_RTX_v1.2.zip", "RTX"));
         Assert.False(ModVersionService.VersionMatchesAddon("TestGame_RTX_v1.2.zip", null));
+        // The name is a whole part: it ends at the version, the extension or the end of the name.
+        Assert.False(ModVersionService.VersionMatchesAddon("TestGame_Bloom_HQ_v3.zip", "Bloom"));
+        Assert.False(ModVersionService.VersionMatchesAddon("TestGame_NoBloom_v3.zip", "Bloom"));
+        Assert.True(ModVersionService.VersionMatchesAddon("Bloom_HQ.zip", "bloom_hq"));
     }
 }
