@@ -278,7 +278,11 @@ namespace MineTec.Services
 
             try
             {
-                return CreateUnsupportedGame(UnsupportedGameLayout.Detect(executablePath ?? string.Empty), null, engineVersion);
+                var game = CreateUnsupportedGame(UnsupportedGameLayout.Detect(executablePath ?? string.Empty), null, engineVersion);
+                // The entry's key stays the game's key after its path is overridden, so the saved
+                // entries and settings still find it.
+                game.Name = name;
+                return game;
             }
             catch (InvalidOperationException ex)
             {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
-using System.Threading;
 
 namespace MineTec.ViewModels
 {
@@ -11,15 +10,10 @@ namespace MineTec.ViewModels
     /// </summary>
     public class LogViewModel
     {
-        // The panel binds Lines, so a line must be added on the thread that created Shared. Null
-        // when there is no UI thread (tests): lines are then added directly.
-        private readonly SynchronizationContext? _context;
+        public static LogViewModel Shared { get; } = new LogViewModel();
 
-        public static LogViewModel Shared { get; } = new LogViewModel(SynchronizationContext.Current);
-
-        private LogViewModel(SynchronizationContext? context)
+        private LogViewModel()
         {
-            _context = context;
         }
 
         /// <summary>Timestamped lines, oldest first.</summary>
@@ -32,12 +26,14 @@ namespace MineTec.ViewModels
         private void Add(string line)
         {
             Debug.WriteLine(line);
-            // Posting from the UI thread itself would reorder lines against direct callers, so
-            // only other threads post.
-            if (_context == null || SynchronizationContext.Current == _context)
+            // The panel binds Lines, so a line logged on another thread (detection runs on the
+            // thread pool) is posted to the main window's thread. On that thread, or with no window
+            // (tests), it is added directly, which keeps the order of direct callers.
+            var queue = App.MainWindow?.DispatcherQueue;
+            if (queue == null || queue.HasThreadAccess)
                 Lines.Add(line);
             else
-                _context.Post(_ => Lines.Add(line), null);
+                queue.TryEnqueue(() => Lines.Add(line));
         }
     }
 }

@@ -19,7 +19,8 @@ public sealed class MainViewModelTests : IDisposable
     private static readonly string[] DataFiles =
     [
         "gamedata.json", "preferences.json", "manual_games.json", "known_config_settings.json",
-        "saved_game_presets.json", "install_registry.json", "addon_registry.json", "thumbnails_manifest.json"
+        "saved_game_presets.json", "install_registry.json", "addon_registry.json", "thumbnails_manifest.json",
+        "manual_game_executables.json"
     ];
 
     private readonly StubServerFixture _server;
@@ -287,5 +288,35 @@ public sealed class MainViewModelTests : IDisposable
         viewModel.RefreshGames();
         var alpha = viewModel.Games.Single(game => game.Name == "Alpha");
         await UiThread.Until(() => alpha.ThumbnailPath == new Uri(_data.GetDataPath(Path.Combine("Thumbnails", "Alpha.jpg"))).AbsoluteUri);
+    });
+
+    [Fact]
+    public void A_moved_generic_game_keeps_its_key_and_removing_its_override_removes_its_entries() => UiThread.Run(() =>
+    {
+        string Project(string folder)
+        {
+            Directory.CreateDirectory(Path.Combine(_root, folder, "Proj", "Content", "Paks"));
+            var exe = Path.Combine(_root, folder, "Proj", "Binaries", "Win64", "Proj-Win64-Shipping.exe");
+            Directory.CreateDirectory(Path.GetDirectoryName(exe)!);
+            File.WriteAllText(exe, "");
+            return exe;
+        }
+        var key = UnsupportedGameLayout.Detect(Project("Generic")).Key;
+        var movedExe = Project("Copy");
+        // Saved under the game's key, as "Override game path…" saves the new folder.
+        var manualGames = _data.LoadData<Dictionary<string, string>>("manual_games.json");
+        manualGames[key] = Path.Combine(_root, "Copy", "Proj");
+        _data.SaveData("manual_games.json", manualGames);
+        _data.SaveData("manual_game_executables.json", new Dictionary<string, string> { [key] = movedExe });
+        var viewModel = new MainViewModel();
+        viewModel.RefreshGames();
+
+        var moved = viewModel.Games.Single(game => game.Name == key);
+        Assert.Equal(movedExe, moved.GetExecutablePath());
+        viewModel.RemoveManualOverrideCommand.Execute(moved);
+        Assert.DoesNotContain(key, _data.LoadData<Dictionary<string, string>>("manual_games.json").Keys);
+        Assert.Empty(_data.LoadData<Dictionary<string, string>>("manual_game_executables.json"));
+        Assert.DoesNotContain(viewModel.Games, game => UnsupportedGameLayout.IsUnsupportedGameKey(game.Name));
+        return Task.CompletedTask;
     });
 }
