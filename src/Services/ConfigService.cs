@@ -17,6 +17,9 @@ namespace MineTec.Services
         private readonly Dictionary<string, Dictionary<string, string>> _performanceCosts;
         private readonly IPathResolutionService _pathService;
 
+        /// <summary>The empty file SaveConfig writes beside the config after each save.</summary>
+        public const string ModifiedMarkerFileName = "config_modified";
+
         private static string StripInlineComment(string value)
         {
             // Only "; " with a space counts as an inline comment, and only when it starts after
@@ -464,7 +467,7 @@ namespace MineTec.Services
                 File.WriteAllLines(resolvedConfigPath, lines);
                 
                 // Update the config_modified file to signal version change
-                var modifiedPath = Path.Combine(Path.GetDirectoryName(resolvedConfigPath)!, "config_modified");
+                var modifiedPath = Path.Combine(Path.GetDirectoryName(resolvedConfigPath)!, ModifiedMarkerFileName);
                 // The empty config_modified file is written only after the main file is written.
                 // If the main write throws, this marker is never touched.
                 File.WriteAllText(modifiedPath, string.Empty);

@@ -104,7 +104,7 @@ namespace MineTec.Services
             // ConfigService writes a config_modified marker beside the config after an edit; it
             // is not on record, so it goes first here and leaves no folder of the mod behind.
             var configFolder = Path.GetDirectoryName(game.GetConfigPath());
-            var marker = configFolder == null ? null : Path.Combine(configFolder, "config_modified");
+            var marker = configFolder == null ? null : Path.Combine(configFolder, ConfigService.ModifiedMarkerFileName);
             DeleteFiles(game, marker != null && File.Exists(marker) ? [marker, .. metadata.InstalledFiles] : metadata.InstalledFiles);
             metadata.InstalledFiles.RemoveAll(file => !File.Exists(file));
             if (metadata.InstalledFiles.Count == 0)
