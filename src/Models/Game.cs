@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
 using System.Text.Json.Serialization;
 using Microsoft.UI.Xaml;
 using MineTec.Services;
@@ -66,6 +67,11 @@ namespace MineTec.Models
                     // re-read the version.
                     OnPropertyChanged(nameof(NorviViaVersion));
                     OnPropertyChanged(nameof(HasNoNorviVia));
+                    OnPropertyChanged(nameof(ShowPakBadge));
+                    OnPropertyChanged(nameof(ShowModBadge));
+                    OnPropertyChanged(nameof(HasVersionMismatch));
+                    OnPropertyChanged(nameof(ShowAvailableVersion));
+                    OnPropertyChanged(nameof(HasUpdateAvailable));
                 }
             }
         }
@@ -312,7 +318,8 @@ namespace MineTec.Models
 
         /// <summary>
         /// Example: "v2.1.1_MSI_Fix6" and "v2.1.1_MSI_Fix4" share base 2.1.1. The suffixes
-        /// "MSI_Fix6" and "MSI_Fix4" are then compared ordinally, so the first counts as newer.
+        /// "MSI_Fix6" and "MSI_Fix4" are then compared, numbers by value, so the first counts as
+        /// newer.
         /// </summary>
         private static bool IsNewerVersion(string available, string installed)
         {
@@ -349,22 +356,29 @@ namespace MineTec.Models
 
                 // An installed suffix with no available suffix on the same base is not treated as
                 // an update.
-                if (string.IsNullOrEmpty(installedFix))
+                if (string.IsNullOrEmpty(availableFix))
                 {
                     return false;
                 }
 
-                if (string.IsNullOrEmpty(availableFix))
+                if (string.IsNullOrEmpty(installedFix))
                 {
                     return true;
                 }
 
-                // This is an ordinal text comparison, so "Fix10" sorts before "Fix9".
-                return string.Compare(availableFix, installedFix, StringComparison.OrdinalIgnoreCase) > 0;
+                // Numbers are compared by value, so "Fix10" sorts after "Fix9".
+                return string.Compare(PadNumbers(availableFix), PadNumbers(installedFix), StringComparison.OrdinalIgnoreCase) > 0;
             }
             
             // Fallback to string comparison
             return available != installed;
         }
+
+        /// <summary>
+        /// Pads every run of digits to the same width, so that an ordinal comparison orders the
+        /// numbers by value.
+        /// </summary>
+        internal static string PadNumbers(string text) =>
+            Regex.Replace(text, @"\d+", match => match.Value.PadLeft(10, '0'));
     }
 }

@@ -86,7 +86,7 @@ namespace MineTec.Models
         public bool HasVersionMismatch => 
             IsInstalled && 
             !string.IsNullOrEmpty(AvailableVersion) && 
-            IsNewerVersion(AvailableVersion, InstalledVersion);
+            IsNewerVersion(AvailableVersion, InstalledVersion ?? string.Empty);
 
         /// <summary>
         /// The base parts are compared as text, so "1.0.10" and "1.0.9" count as simply different.
@@ -95,15 +95,14 @@ namespace MineTec.Models
         private static bool IsNewerVersion(string available, string installed)
         {
             // Format: v1.0.5 or v2.1.1_MSI_Fix4
-            var availableParts = available.TrimStart('v').Split('_');
-            // A null InstalledVersion throws here. Callers reach this only when IsInstalled is
-            // true.
-            var installedParts = installed.TrimStart('v').Split('_');
+            var availableParts = available.TrimStart('v').Split('_', 2);
+            // An installed add-on with no recorded version differs from any available one.
+            var installedParts = installed.TrimStart('v').Split('_', 2);
             
             if (availableParts[0] != installedParts[0]) return true;
-            if (installedParts.Length == 1) return false; // No suffix installed
-            if (availableParts.Length == 1) return true; // Suffix available but not installed
-            return string.Compare(availableParts[1], installedParts[1], StringComparison.OrdinalIgnoreCase) > 0;
+            if (availableParts.Length == 1) return false; // No suffix available
+            if (installedParts.Length == 1) return true; // Suffix available but not installed
+            return string.Compare(Game.PadNumbers(availableParts[1]), Game.PadNumbers(installedParts[1]), StringComparison.OrdinalIgnoreCase) > 0;
         }
     }
 }

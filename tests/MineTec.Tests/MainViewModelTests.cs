@@ -276,6 +276,28 @@ public sealed class MainViewModelTests : IDisposable
     });
 
     [Fact]
+    public void Only_a_newer_build_or_fix_of_the_mod_or_an_add_on_is_offered_as_an_update() => UiThread.Run(async () =>
+    {
+        ModInstallServiceTests.Publish(_server, "mods_manifest.json", ("Alpha_Ultra_v2.1.1.zip", ModInstallServiceTests.Zip(("NorviVia_P.pak", "pak"))));
+        File.WriteAllText(Config("Alpha", "NorviVia_version.txt"), "v2.1.1_MSI_Fix9");
+        var alpha = Open("Alpha").SelectedGame!;
+        await UiThread.Until(() => alpha.AvailableVersion == "2.1.1");
+        Assert.False(alpha.HasUpdateAvailable);
+        alpha.AvailableVersion = "v2.1.1_MSI_Fix10";
+        Assert.True(alpha.HasUpdateAvailable);
+        File.WriteAllText(Config("Alpha", "NorviVia_version.txt"), "v2.1.1");
+        Assert.True(alpha.HasVersionMismatch);
+
+        // The add-on list and the background check share this rule.
+        bool AddonUpdate(string? installed, string available) =>
+            new GameAddon { IsInstalled = true, InstalledVersion = installed, AvailableVersion = available }.HasVersionMismatch;
+        Assert.False(AddonUpdate("v1_MSI_Fix9", "v1"));
+        Assert.True(AddonUpdate("v1", "v1_MSI_Fix9"));
+        Assert.True(AddonUpdate("v1_MSI_Fix9", "v1_MSI_Fix10"));
+        Assert.True(AddonUpdate(null, "v1"));
+    });
+
+    [Fact]
     public void Refreshed_games_get_their_cached_thumbnails() => UiThread.Run(async () =>
     {
         byte[] image = [1, 2, 3];
