@@ -376,9 +376,10 @@ namespace MineTec.Services
                     }
                 }
             }
-            catch 
+            catch (Exception ex) when (ex is not IOException and not UnauthorizedAccessException)
             { 
-                // Return empty values on any error
+                // A file that cannot be read throws, so that no caller takes the defaults for the
+                // user's values and saves them over the file.
             }
             
             return values;

@@ -16,12 +16,12 @@ namespace MineTec.Services
         /// </summary>
         private readonly Dictionary<string, string> _cache = new(StringComparer.OrdinalIgnoreCase);
         /// <summary>
-        /// Holds the paths currently being resolved on all threads, since ResolvePathInternal can
+        /// Holds the paths currently being resolved on each thread, since ResolvePathInternal can
         /// recurse into ResolvePath for parent directories.
         /// </summary>
-        private readonly HashSet<string> _resolutionStack = new(StringComparer.OrdinalIgnoreCase);
+        private readonly ThreadLocal<HashSet<string>> _resolutionStack = new(() => new(StringComparer.OrdinalIgnoreCase));
         /// <summary>
-        /// Caps the number of paths in flight at once; the 33rd concurrent entry is refused.
+        /// Caps the number of paths in flight on one thread; the 33rd nested entry is refused.
         /// </summary>
         private const int MaxResolutionDepth = 32;
 
@@ -53,7 +53,7 @@ namespace MineTec.Services
             {
                 // A path already in flight means a parent lookup has come back to itself, so the
                 // call returns null instead of recursing forever.
-                if (!_resolutionStack.Add(normalized))
+                if (!_resolutionStack.Value.Add(normalized))
                 {
                     // Circular reference detected
                     LogCircularReference(normalized);
@@ -61,12 +61,12 @@ namespace MineTec.Services
                 }
                 
                 // Enforce max depth to prevent stack overflow
-                if (_resolutionStack.Count > MaxResolutionDepth)
+                if (_resolutionStack.Value.Count > MaxResolutionDepth)
                 {
                     LogMaxDepthExceeded(normalized);
                     // The path was added just above, so it must be removed here or it would block
                     // every later call as a false cycle.
-                    _resolutionStack.Remove(normalized);
+                    _resolutionStack.Value.Remove(normalized);
                     return null;
                 }
             }
@@ -102,7 +102,7 @@ namespace MineTec.Services
                 {
                     // Always leaves the stack, including on exceptions, so a failed resolution
                     // cannot poison later calls.
-                    _resolutionStack.Remove(normalized);
+                    _resolutionStack.Value.Remove(normalized);
                 }
             }
         }

@@ -191,7 +191,7 @@ namespace MineTec.Services
             };
 
             // Calculate the actual height needed
-            compactElement.Measure(new Size(cardWidth, CompactScreenshotMaxHeight));
+            compactElement.Measure(new Size(cardWidth, double.PositiveInfinity));
             // The height is fixed to the measured size so the host Grid in
             // RenderCompactConfigToPngStream gets a finite Height.
             compactElement.Height = compactElement.DesiredSize.Height;

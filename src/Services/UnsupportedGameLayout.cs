@@ -49,15 +49,13 @@ public sealed class UnsupportedGameLayout
             ?? throw new InvalidOperationException("Could not determine the executable directory.");
         string? searchedProjectPath = GameExecutableResolver.FindUnrealProjectPath(selectedExecutablePath);
 
-        // Without a project path the resolver searches only the chosen folder, and with no
-        // preferred name it may pick a different exe there.
+        // Without a project path the resolver searches the chosen folder and the projects below
+        // it; the chosen file's name is preferred wherever it is found.
         string searchRoot = searchedProjectPath ?? selectedDirectory;
         string executablePath = GameExecutableResolver.Resolve(new GameExecutableSearchOptions
         {
             InstallRootPath = searchRoot,
-            PreferredExecutableName = searchedProjectPath == null
-                ? string.Empty
-                : Path.GetFileName(selectedExecutablePath)
+            PreferredExecutableName = Path.GetFileName(selectedExecutablePath)
         });
         string? executableDirectoryPath = Path.GetDirectoryName(executablePath);
         // Expects <project>\Binaries\<platform>\game.exe; the platform folder must be Win64,

@@ -68,7 +68,7 @@ public class UpdateService : IInitializableService
             string urlWithCacheBust = $"{_gameDataUrl}?t={DateTimeOffset.UtcNow.ToUnixTimeSeconds()}";
 
             // Check Last-Modified header
-            var response = await _httpClient.GetAsync(urlWithCacheBust, HttpCompletionOption.ResponseHeadersRead, timeoutCts.Token);
+            using var response = await _httpClient.GetAsync(urlWithCacheBust, HttpCompletionOption.ResponseHeadersRead, timeoutCts.Token);
             if (!response.IsSuccessStatusCode) return false;
 
             var remoteLastModified = response.Content.Headers.LastModified?.DateTime;
@@ -99,7 +99,7 @@ public class UpdateService : IInitializableService
 
             string urlWithCacheBust = $"{_descriptionOverridesUrl}?t={DateTimeOffset.UtcNow.ToUnixTimeSeconds()}";
 
-            var response = await _httpClient.GetAsync(urlWithCacheBust, HttpCompletionOption.ResponseHeadersRead, timeoutCts.Token);
+            using var response = await _httpClient.GetAsync(urlWithCacheBust, HttpCompletionOption.ResponseHeadersRead, timeoutCts.Token);
             if (!response.IsSuccessStatusCode) return false;
 
             var remoteLastModified = response.Content.Headers.LastModified?.DateTime;
@@ -130,7 +130,7 @@ public class UpdateService : IInitializableService
 
             string urlWithCacheBust = $"{_nameOverridesUrl}?t={DateTimeOffset.UtcNow.ToUnixTimeSeconds()}";
 
-            var response = await _httpClient.GetAsync(urlWithCacheBust, HttpCompletionOption.ResponseHeadersRead, timeoutCts.Token);
+            using var response = await _httpClient.GetAsync(urlWithCacheBust, HttpCompletionOption.ResponseHeadersRead, timeoutCts.Token);
             if (!response.IsSuccessStatusCode) return false;
 
             var remoteLastModified = response.Content.Headers.LastModified?.DateTime;
@@ -165,7 +165,7 @@ public class UpdateService : IInitializableService
 
             string urlWithCacheBust = $"{_uiCategoriesUrl}?t={DateTimeOffset.UtcNow.ToUnixTimeSeconds()}";
 
-            var response = await _httpClient.GetAsync(urlWithCacheBust, HttpCompletionOption.ResponseHeadersRead, timeoutCts.Token);
+            using var response = await _httpClient.GetAsync(urlWithCacheBust, HttpCompletionOption.ResponseHeadersRead, timeoutCts.Token);
             if (!response.IsSuccessStatusCode) return false;
 
             var remoteLastModified = response.Content.Headers.LastModified?.DateTime;
@@ -313,7 +313,7 @@ public class UpdateService : IInitializableService
 
             string urlWithCacheBust = $"{_faqUrl}?t={DateTimeOffset.UtcNow.ToUnixTimeSeconds()}";
 
-            var response = await _httpClient.GetAsync(urlWithCacheBust, HttpCompletionOption.ResponseHeadersRead, timeoutCts.Token);
+            using var response = await _httpClient.GetAsync(urlWithCacheBust, HttpCompletionOption.ResponseHeadersRead, timeoutCts.Token);
             if (!response.IsSuccessStatusCode) return false;
 
             var remoteLastModified = response.Content.Headers.LastModified?.DateTime;

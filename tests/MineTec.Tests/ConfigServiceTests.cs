@@ -78,6 +78,11 @@ public class ConfigServiceTests : IDisposable
         ], File.ReadAllLines(_configPath));
         Assert.True(File.Exists(Path.Combine(_configDirectory, "config_modified")));
         Assert.Equal("High", _service.LoadConfig(_configPath)[0].Value);
+
+        // A config held open by another writer is not read as the defaults, which a save would
+        // write back over the user's values.
+        using (new FileStream(_configPath, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            Assert.ThrowsAny<IOException>(() => _service.LoadConfig(_configPath));
     }
 
     [Fact]
