@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using Microsoft.UI.Xaml;
 using MineTec.Models;
 using MineTec.Services;
+using MineTec.Services.Logging;
 
 namespace MineTec.ViewModels
 {
@@ -155,8 +156,9 @@ namespace MineTec.ViewModels
                 var settingsList = Settings.ToList();
                 await _configService.SaveConfig(_configPath, settingsList);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                LogService.LogInfo($"Could not save the settings: {ex.Message}");
             }
         }
 
@@ -229,8 +231,9 @@ namespace MineTec.ViewModels
                         setting.Value = kvp.Value;
                     }
                 }
-                // Saves once after the loop, so the file is written even when no setting changed.
-                await SaveConfig();
+                // Saves once after the loop, so the file is written even when no setting changed;
+                // a failed write fails the import.
+                await _configService.SaveConfig(_configPath, Settings.ToList());
                 return true;
             }
             catch (Exception)

@@ -236,9 +236,10 @@ public partial class MainViewModel : INotifyPropertyChanged
         catch (Exception)
         {
             // Reattaches on failure so later edits keep saving. The import can throw before the
-            // detach loop has run, in which case some settings end up subscribed twice.
+            // detach loop has run, so each handler is removed first and never held twice.
             foreach (var setting in ConfigSettings)
             {
+                setting.PropertyChanged -= Setting_PropertyChanged;
                 setting.PropertyChanged += Setting_PropertyChanged;
             }
 

@@ -66,8 +66,9 @@ namespace MineTec.ViewModels
                             await dialog.ShowAsync();
                         }
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        ErrorMessage = $"Failed to apply preset: {ex.Message}";
                     }
                     finally
                     {

@@ -110,8 +110,10 @@ namespace MineTec.ViewModels
                     ComboBox comboBox3 = grid2.Children.OfType<ComboBox>().FirstOrDefault();
                     ComboBox comboBox4 = grid2.Children.OfType<ComboBox>().LastOrDefault();
                     if (comboBox3?.Tag is Keybind keybind2 && comboBox4 != null) {
-                        string text3 = comboBox3.SelectedItem?.ToString();
-                        string text4 = comboBox4.SelectedItem?.ToString();
+                        // A box with nothing selected keeps the stored part it could not show.
+                        string[] storedParts = keybind2.Key.Split('+');
+                        string text3 = comboBox3.SelectedItem?.ToString() ?? ((storedParts.Length == 2) ? storedParts[0] : "None");
+                        string text4 = comboBox4.SelectedItem?.ToString() ?? ((storedParts.Length != 2) ? storedParts[0] : storedParts[1]);
                         // With modifier "CTRL" and key "F5" this stores "CTRL+F5"; with "None" it
                         // stores just "F5", matching the format parsed above.
                         keybind2.Key = ((text3 == "None") ? text4 : (text3 + "+" + text4));

@@ -1,6 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using System.Windows.Input;
+using MineTec.Services.Logging;
 
 namespace MineTec.ViewModels
 {
@@ -39,9 +40,11 @@ namespace MineTec.ViewModels
                 else
                     _execute?.Invoke();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // This prevents unhandled async exceptions from propagating to WinUI
+                // This prevents unhandled async exceptions from propagating to WinUI; the log
+                // panel shows them.
+                LogService.LogInfo($"Command failed: {ex.Message}");
             }
         }
 
@@ -81,9 +84,11 @@ namespace MineTec.ViewModels
                 else
                     _execute?.Invoke((T)parameter);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // This prevents unhandled async exceptions from propagating to WinUI
+                // This prevents unhandled async exceptions from propagating to WinUI; the log
+                // panel shows them.
+                LogService.LogInfo($"Command failed: {ex.Message}");
             }
         }
 

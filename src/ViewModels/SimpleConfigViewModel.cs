@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using System.IO;
 using MineTec.Models;
 using MineTec.Services;
+using MineTec.Services.Logging;
 
 namespace MineTec.ViewModels
 {
@@ -131,9 +132,9 @@ namespace MineTec.ViewModels
             {
                 await _configService.SaveConfig(_configPath, AllSettings.ToList());
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Handle error silently
+                LogService.LogInfo($"Could not save the settings: {ex.Message}");
             }
         }
 

@@ -6,19 +6,21 @@ using Xunit;
 namespace MineTec.Tests;
 
 [Collection("stub server")]
-public class PresetSharingTests
+public sealed class PresetSharingTests : IDisposable
 {
-    /// <summary>
-    /// ConfigService reads no config file on Linux (PathResolutionService turns every path into a
-    /// backslash path), so the view model gets a path that resolves nowhere, reads and writes
-    /// nothing, and takes its settings from the test.
-    /// </summary>
-    private static ConfigViewModel OpenTarget()
+    private readonly string _root = Directory.CreateTempSubdirectory("minetec-share-").FullName;
+
+    private string ConfigPath => Path.Combine(_root, "ue4ss", "NorviViaConfig.ini");
+
+    public void Dispose() => Directory.Delete(_root, true);
+
+    private ConfigViewModel OpenTarget()
     {
-        var target = new ConfigViewModel("\0", "GameB");
-        target.Settings.Add(new ConfigSetting { Key = "Quality", Options = ["Low", "High"], Value = "Low" });
-        target.Settings.Add(new ConfigSetting { Key = "Sharpness", Type = "numeric", Min = 0, Max = 2, Value = "1" });
-        return target;
+        Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath)!);
+        File.WriteAllLines(Path.Combine(_root, "ue4ss", "parser_friendly_settings.ini"),
+            ["Quality.Type=options", "Quality.Values=Low,High", "Sharpness.Type=numeric", "Sharpness.Min=0", "Sharpness.Max=2", "Sharpness.Step=1"]);
+        File.WriteAllLines(ConfigPath, ["[Settings]", "Quality=Low", "Sharpness=1"]);
+        return new ConfigViewModel(ConfigPath, "GameB");
     }
 
     [Fact]
@@ -32,6 +34,11 @@ public class PresetSharingTests
         var target = OpenTarget();
         Assert.True(await target.ImportPreset(code));
         Assert.Equal(["High", "1"], target.Settings.Select(setting => setting.Value));
+        Assert.Equal(["[Settings]", "Quality=High", "Sharpness=1"], File.ReadAllLines(ConfigPath));
+
+        // A config that cannot be written fails the import.
+        using (new FileStream(ConfigPath, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            Assert.False(await target.ImportPreset(code));
     }
 
     [Fact]
