@@ -63,15 +63,12 @@ namespace MineTec.Models
                 {
                     _hasNorviVia = value;
                     OnPropertyChanged();
-                    // NorviViaVersion reads files on every get, so raising this makes bound views
-                    // re-read the version.
-                    OnPropertyChanged(nameof(NorviViaVersion));
+                    // NorviViaVersion reads files on every get, so raising it and the update
+                    // properties that compare it makes bound views re-read the version.
+                    RefreshInstalledVersionState();
                     OnPropertyChanged(nameof(HasNoNorviVia));
                     OnPropertyChanged(nameof(ShowPakBadge));
                     OnPropertyChanged(nameof(ShowModBadge));
-                    OnPropertyChanged(nameof(HasVersionMismatch));
-                    OnPropertyChanged(nameof(ShowAvailableVersion));
-                    OnPropertyChanged(nameof(HasUpdateAvailable));
                 }
             }
         }
