@@ -100,8 +100,9 @@ namespace MineTec.ViewModels
                     Settings.Add(setting);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                LogService.LogInfo($"Could not load the settings: {ex.Message}");
             }
             finally
             {

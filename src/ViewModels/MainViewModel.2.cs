@@ -363,8 +363,9 @@ public partial class MainViewModel : INotifyPropertyChanged
                 addon.IsInstalled = false;
                 addon.InstalledVersion = null;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                ErrorMessage = $"Failed to uninstall the add-on: {ex.Message}";
             }
         }
         finally
@@ -527,8 +528,9 @@ public partial class MainViewModel : INotifyPropertyChanged
 
             OnPropertyChanged(nameof(ShowRayReconstructionButton));
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            ErrorMessage = $"Failed to install ray reconstruction: {ex.Message}";
         }
         finally
         {
@@ -682,8 +684,9 @@ public partial class MainViewModel : INotifyPropertyChanged
                 SelectedGame = game;
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            ErrorMessage = $"Failed to override the game path: {ex.Message}";
         }
     }
 
@@ -910,10 +913,9 @@ public partial class MainViewModel : INotifyPropertyChanged
             ExecutableDirectory = config?.executable_directory
         });
 
-        // A null result is compared as an empty string's full path, which is never equal to a real
-        // file, so it is rejected.
-        if (!string.Equals(
-            Path.GetFullPath(resolvedExecutable ?? string.Empty),
+        // A null result is rejected.
+        if (resolvedExecutable == null || !string.Equals(
+            Path.GetFullPath(resolvedExecutable),
             Path.GetFullPath(executablePath),
             StringComparison.OrdinalIgnoreCase))
         {
@@ -954,8 +956,9 @@ public partial class MainViewModel : INotifyPropertyChanged
             // from the registry and the folder.
             await LoadAddonsAsync();
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            ErrorMessage = $"Failed to install the add-on: {ex.Message}";
         }
         finally
         {
@@ -973,8 +976,9 @@ public partial class MainViewModel : INotifyPropertyChanged
 
             await LoadAddonsAsync();
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            ErrorMessage = $"Failed to install the add-on: {ex.Message}";
         }
         finally
         {

@@ -146,9 +146,9 @@ namespace MineTec.ViewModels
                 // whatever state it already had.
                 StartConfigWatcher();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Clean silent error handling
+                ErrorMessage = $"Failed to load the config: {ex.Message}";
             }
         }
 
@@ -663,9 +663,9 @@ namespace MineTec.ViewModels
                     HighlightAndScrollChanges(oldValues);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Silent: this call has no UI error path.
+                ErrorMessage = $"Failed to apply the configuration: {ex.Message}";
             }
             finally
             {

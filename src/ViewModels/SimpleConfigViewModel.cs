@@ -83,9 +83,9 @@ namespace MineTec.ViewModels
                     AllSettings.Add(setting);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Silently handle 
+                LogService.LogInfo($"Could not load the settings: {ex.Message}");
             }
             finally
             {
@@ -142,7 +142,7 @@ namespace MineTec.ViewModels
         {
             // For example, "NorviVia.ini" maps to "NorviVia.default". When that file is absent,
             // nothing changes.
-            string defaultPath = _configPath.Replace(".ini", ".default");
+            string defaultPath = Path.ChangeExtension(_configPath, ".default");
             if (File.Exists(defaultPath))
             {
                 File.Copy(defaultPath, _configPath, true);
