@@ -34,7 +34,6 @@ namespace MineTec.Converters
                 }
 
                 // Generate range values
-                var current = setting.Min.Value;
                 // Rounding absorbs float drift in the division: Min 0, Max 1, Step 0.1 gives 10
                 // steps plus the endpoint, so 11 values. A Step of zero makes the division
                 // non-finite, and the cast does not yield a usable count.
@@ -44,7 +43,7 @@ namespace MineTec.Converters
                 {
                     // Each value is computed from Min rather than accumulated, so rounding error
                     // does not build up across steps.
-                    var val = current + (i * setting.Step.Value);
+                    var val = setting.Min.Value + (i * setting.Step.Value);
 
                     if (setting.ValueType == "int")
                     {
