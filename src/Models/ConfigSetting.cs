@@ -113,7 +113,7 @@ public class ConfigSetting : INotifyPropertyChanged
         {
             // Only settings whose Type is "numeric" are normalized, so Type must be set before
             // Value for the rounding to apply.
-            if (Type == "numeric" && double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double num))
+            if (Type == "numeric" && double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out _))
             {
                 return NormalizeNumericString(value, Step);
             }
