@@ -45,7 +45,8 @@ namespace MineTec.Models
         public double FontSize { get; set; } = 14;
 
         /// <summary>
-        /// How long a setting stays visually highlighted as default. Value 0 means forever.
+        /// How long a setting stays highlighted after a change. -1 keeps it highlighted while it
+        /// differs from its default.
         /// </summary>
         public int SettingHighlightDurationSeconds { get; set; } = 30;
 
@@ -65,7 +66,7 @@ namespace MineTec.Models
         public uint OverlayHotkeyKey { get; set; } = 0x7A;
         
         /// <summary>
-        /// Custom mod folder paths added by the user (persisted across sessions)
+        /// Extra folders the user added that are searched for Game Pass installs (persisted across sessions)
         /// </summary>
         public List<string> CustomGamePassPaths { get; set; } = new();
 
