@@ -183,10 +183,10 @@ namespace MineTec.Services
             }
             
             var currentValues = LoadCurrentValues(configPath);
-            var existingKeys2 = existingSettings.Select(s => s.Key).ToHashSet();
+            var existingSettingKeys = existingSettings.Select(s => s.Key).ToHashSet();
             
             // Check if current values have new keys
-            if (currentValues.Keys.Any(k => !existingKeys2.Contains(k)))
+            if (currentValues.Keys.Any(k => !existingSettingKeys.Contains(k)))
                 return false; // Full regeneration needed
             
             // Update values from the config file
@@ -574,13 +574,13 @@ namespace MineTec.Services
 
                 // Any line in the file may hold the description, not only the first one. The first
                 // matching line wins.
-                var firstLine = File.ReadLines(presetPath).FirstOrDefault(line => 
+                var descriptionLine = File.ReadLines(presetPath).FirstOrDefault(line => 
                     line.StartsWith(";description=", StringComparison.OrdinalIgnoreCase));
                 
-                if (firstLine == null)
+                if (descriptionLine == null)
                     return string.Empty;
 
-                return firstLine.Substring(";description=".Length).Trim();
+                return descriptionLine.Substring(";description=".Length).Trim();
             }
             catch 
             {
