@@ -433,8 +433,8 @@ public class UpdateService : IInitializableService
             using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             timeoutCts.CancelAfter(RequestTimeout);
 
-            string urlWithCacheBust = _s3BaseUrl + manifestFile;
-            using var request = new HttpRequestMessage(HttpMethod.Head, urlWithCacheBust);
+            string manifestUrl = _s3BaseUrl + manifestFile;
+            using var request = new HttpRequestMessage(HttpMethod.Head, manifestUrl);
             var response = await _httpClient.SendAsync(request, timeoutCts.Token);
 
             if (!response.IsSuccessStatusCode)
