@@ -1,4 +1,5 @@
 using System.Text.RegularExpressions;
+using MineTec.Models;
 
 namespace MineTec.Services;
 
@@ -36,7 +37,7 @@ public static class ConsoleModEditor
 
     public static string[] ValidateKeys(string[] keys)
     {
-        if (keys.Length is < 1 or > 8
+        if (keys.Length is < 1 or > ConsoleKeySelection.MaximumBindings
             || keys.Any(key => key is null
                 || !Regex.IsMatch(key, @"\A[A-Za-z][A-Za-z0-9_]{0,63}\z")
                 || key.Equals("None", StringComparison.OrdinalIgnoreCase)
