@@ -31,9 +31,9 @@ namespace MineTec.Services
 
             // Next the project folder is derived from the resolved executable. Only an existing
             // directory is accepted, otherwise the configured ue_game_path is used.
-            var configuredExecutable = GameExecutableResolver.FindUnrealProjectPath(GetExecutablePath(game, pathService));
-            if (!string.IsNullOrEmpty(configuredExecutable) && Directory.Exists(configuredExecutable))
-                return ResolveExistingPath(configuredExecutable, pathService);
+            var executableProjectPath = GameExecutableResolver.FindUnrealProjectPath(GetExecutablePath(game, pathService));
+            if (!string.IsNullOrEmpty(executableProjectPath) && Directory.Exists(executableProjectPath))
+                return ResolveExistingPath(executableProjectPath, pathService);
 
             return GetConfiguredProjectPath(game, pathService);
         }
@@ -224,7 +224,7 @@ namespace MineTec.Services
 
 
         /// <summary>
-        /// Gets the UE4SS config file path (UE4SS-settings.ini).
+        /// Gets the mod's config file path (NorviViaConfig.ini under the UE4SS folder).
         /// </summary>
         public static string GetConfigPath(Game game, IPathResolutionService pathService = null)
         {
@@ -245,8 +245,8 @@ namespace MineTec.Services
                     var exeDirectory = Path.GetDirectoryName(executablePath);
                     if (!string.IsNullOrEmpty(exeDirectory))
                     {
-                        var alternateUe4ssPath = Path.Combine(exeDirectory, "NorviViaConfig.ini");
-                        var alternateConfigPath = pathService?.ResolvePath(alternateUe4ssPath) ?? alternateUe4ssPath;
+                        var alternateConfigPathRaw = Path.Combine(exeDirectory, "NorviViaConfig.ini");
+                        var alternateConfigPath = pathService?.ResolvePath(alternateConfigPathRaw) ?? alternateConfigPathRaw;
                         if (File.Exists(alternateConfigPath))
                             return alternateConfigPath;
                     }
