@@ -15,10 +15,10 @@ namespace MineTec.Services
         public const string UE4SSLogFileName = "UE4SS.log";
 
         /// <summary>
-        /// Gets the Unreal Engine game content path.
-        /// This is the path where paks/~mods and other UE assets are located.
+        /// Gets the game's Unreal project folder, the one holding Content (with Paks/~mods) and
+        /// Binaries.
         /// </summary>
-        public static string GetGameContentPath(Game game, IPathResolutionService pathService = null)
+        public static string GetProjectPath(Game game, IPathResolutionService pathService = null)
         {
             if (game == null || string.IsNullOrWhiteSpace(game.Path))
                 return null;
@@ -56,7 +56,7 @@ namespace MineTec.Services
             if (HasExecutableDirectory(game))
                 return ResolveExistingPath(game.Path, pathService);
 
-            var projectPath = GetGameContentPath(game, pathService);
+            var projectPath = GetProjectPath(game, pathService);
             if (string.IsNullOrEmpty(projectPath))
                 return null;
 
@@ -84,9 +84,9 @@ namespace MineTec.Services
         /// </summary>
         public static string GetPakModsPath(Game game, IPathResolutionService pathService = null)
         {
-            var contentPath = GetGameContentPath(game, pathService);
-            if (contentPath == null) return null;
-            return Path.Combine(contentPath, "Content", "Paks", "~mods");
+            var projectPath = GetProjectPath(game, pathService);
+            if (projectPath == null) return null;
+            return Path.Combine(projectPath, "Content", "Paks", "~mods");
         }
 
         /// <summary>
@@ -127,9 +127,9 @@ namespace MineTec.Services
                 return Path.GetDirectoryName(exeDir);
             }
 
-            var contentPath = GetGameContentPath(game, pathService);
-            if (contentPath != null)
-                return Path.Combine(contentPath, "Binaries");
+            var projectPath = GetProjectPath(game, pathService);
+            if (projectPath != null)
+                return Path.Combine(projectPath, "Binaries");
             return null;
         }
 
@@ -322,7 +322,7 @@ namespace MineTec.Services
         }
 
         /// <summary>
-        /// Attempts to find the game content path in the project directory.
+        /// Attempts to find the game's Unreal project folder from its configured ue_game_path.
         /// </summary>
         private static string GetConfiguredProjectPath(Game game, IPathResolutionService pathService)
         {

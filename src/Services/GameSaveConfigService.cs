@@ -24,7 +24,7 @@ namespace MineTec.Services
             Dictionary<string, Dictionary<string, string>>? engineConfig,
             string? configFolder) LoadConfigurationFromGame(Game game, string? localAppDataPath = null)
         {
-            var projectPath = GamePathService.GetGameContentPath(game);
+            var projectPath = GamePathService.GetProjectPath(game);
             if (string.IsNullOrEmpty(projectPath))
                 return (null, null, null);
 
