@@ -37,10 +37,10 @@ namespace MineTec.ViewModels
                         List<ModVersion> versions = await modVersionService.GetLast5VersionsAsync(game.Name, game.Platform, prefix);
                         // The first entry is taken as the newest. When the list is empty,
                         // AvailableVersion keeps its previous value rather than being cleared.
-                        ModVersion modVersion = versions.FirstOrDefault();
-                        if (modVersion != null)
+                        ModVersion latestVersion = versions.FirstOrDefault();
+                        if (latestVersion != null)
                         {
-                            game.AvailableVersion = modVersion.Version;
+                            game.AvailableVersion = latestVersion.Version;
                         }
 
                         // Games with no configured add-ons skip the add-on check, so their
@@ -50,61 +50,61 @@ namespace MineTec.ViewModels
                             continue;
                         }
 
-                        List<ModVersion> result = await modVersionService.GetAvailableAddonsAsync(game.Name);
+                        List<ModVersion> availableAddons = await modVersionService.GetAvailableAddonsAsync(game.Name);
                         DataPersistenceService dataPersistenceService = new DataPersistenceService();
-                        Dictionary<string, List<InstallMetadata>> dictionary = null;
+                        Dictionary<string, List<InstallMetadata>> registry = null;
                         // An unreadable registry is treated like a missing one. Every add-on then
                         // has no installed label and none is flagged.
                         try
                         {
-                            dictionary = dataPersistenceService.LoadData<Dictionary<string, List<InstallMetadata>>>("addon_registry.json");
+                            registry = dataPersistenceService.LoadData<Dictionary<string, List<InstallMetadata>>>("addon_registry.json");
                         }
                         catch
                         {
                         }
 
-                        bool flag = false;
-                        foreach (GameAddon item in game.Config.addons)
+                        bool hasAddonUpdate = false;
+                        foreach (GameAddon addon in game.Config.addons)
                         {
-                            if (item?.FileName == null)
+                            if (addon?.FileName == null)
                             {
                                 continue;
                             }
 
                             // Stays null when the game has no registry entry or no record matches,
                             // and then the add-on is skipped.
-                            string text = null;
-                            if (dictionary != null && dictionary.ContainsKey(game.Name))
+                            string installedLabel = null;
+                            if (registry != null && registry.ContainsKey(game.Name))
                             {
                                 // When the same file was installed more than once, the record with
                                 // the latest InstallDate is used.
-                                InstallMetadata installMetadata = dictionary[game.Name].Where((InstallMetadata m) => m.GetEffectiveFileName() == item.FileName).OrderByDescending((InstallMetadata a) => a.InstallDate)
+                                InstallMetadata installMetadata = registry[game.Name].Where(m => m.GetEffectiveFileName() == addon.FileName).OrderByDescending(m => m.InstallDate)
                                     .FirstOrDefault();
                                 if (installMetadata != null)
                                 {
-                                    text = AddonVersionLabel.FromRegistryVersion(installMetadata.Version);
+                                    installedLabel = AddonVersionLabel.FromRegistryVersion(installMetadata.Version);
                                 }
                             }
 
-                            if (text != null)
+                            if (installedLabel != null)
                             {
                                 // The published archive is found by its file name, as the add-on
                                 // list finds it.
-                                ModVersion modVersion2 = result.FirstOrDefault((ModVersion v) => ModVersionService.MatchesAddonName(v.FileName, game.Name, item.FileName));
-                                if (modVersion2 != null)
+                                ModVersion publishedAddon = availableAddons.FirstOrDefault(v => ModVersionService.MatchesAddonName(v.FileName, game.Name, addon.FileName));
+                                if (publishedAddon != null)
                                 {
-                                    string text2 = "v" + modVersion2.Version.TrimEnd('.');
+                                    string availableLabel = "v" + publishedAddon.Version.TrimEnd('.');
                                     // A throwaway GameAddon reuses its HasVersionMismatch rule to
                                     // compare the installed label with the "v"-prefixed published
                                     // one.
                                     if (new GameAddon
                                     {
                                         IsInstalled = true,
-                                        InstalledVersion = text,
-                                        AvailableVersion = text2
+                                        InstalledVersion = installedLabel,
+                                        AvailableVersion = availableLabel
                                     }.HasVersionMismatch)
                                     {
-                                        flag = true;
+                                        hasAddonUpdate = true;
                                         // One mismatch is enough to set the flag, so the remaining
                                         // add-ons are not checked.
                                         break;
@@ -113,11 +113,11 @@ namespace MineTec.ViewModels
                             }
                         }
 
-                        game.HasAddonUpdateAvailable = flag;
+                        game.HasAddonUpdateAvailable = hasAddonUpdate;
                     }
-                    catch (Exception ex2)
+                    catch (Exception ex)
                     {
-                        Debug.WriteLine($"Error checking version for {game.Name}: {ex2.Message}");
+                        Debug.WriteLine($"Error checking version for {game.Name}: {ex.Message}");
                     }
                 }
             }
@@ -137,33 +137,33 @@ namespace MineTec.ViewModels
             {
                 try
                 {
-                    VersionInfo result = await _updateService.CheckForAppUpdate();
-                    if (result != null)
+                    VersionInfo newVersion = await _updateService.CheckForAppUpdate();
+                    if (newVersion != null)
                     {
-                        await ShowUpdateAvailableDialog(result);
+                        await ShowUpdateAvailableDialog(newVersion);
                     }
                     else
                     {
-                        ContentDialog contentDialog = new ContentDialog
+                        ContentDialog noUpdatesDialog = new ContentDialog
                         {
                             Title = "No Updates",
                             Content = "You are running the latest version.",
                             CloseButtonText = "OK",
                             XamlRoot = App.MainWindow.Content.XamlRoot
                         };
-                        await contentDialog.ShowAsync();
+                        await noUpdatesDialog.ShowAsync();
                     }
                 }
                 catch
                 {
-                    ContentDialog contentDialog2 = new ContentDialog
+                    ContentDialog failedDialog = new ContentDialog
                     {
                         Title = "Update Check Failed",
                         Content = "Unable to check for updates. Please try again later.",
                         CloseButtonText = "OK",
                         XamlRoot = App.MainWindow.Content.XamlRoot
                     };
-                    await contentDialog2.ShowAsync();
+                    await failedDialog.ShowAsync();
                 }
             }
             finally
@@ -228,19 +228,19 @@ namespace MineTec.ViewModels
                 {
                     await _updateService.UpdateManifests();
                     bool gameDataUpdateAvailable = await _updateService.CheckForGameDataUpdate();
-                    VersionInfo result = await _updateService.CheckForAppUpdate();
+                    VersionInfo newVersion = await _updateService.CheckForAppUpdate();
                     // An app update takes precedence: its dialog is shown and the method returns,
                     // so a pending game-data update is not offered in the same run, and the
                     // version list is not reloaded.
-                    if (result != null)
+                    if (newVersion != null)
                     {
-                        await ShowUpdateAvailableDialog(result);
+                        await ShowUpdateAvailableDialog(newVersion);
                         return;
                     }
 
                     if (gameDataUpdateAvailable)
                     {
-                        ContentDialog contentDialog = new ContentDialog
+                        ContentDialog confirmDialog = new ContentDialog
                         {
                             Title = "Game Data Update Available",
                             Content = "A new version of game data is available. Would you like to update?",
@@ -248,34 +248,34 @@ namespace MineTec.ViewModels
                             CloseButtonText = "Cancel",
                             XamlRoot = App.MainWindow.Content.XamlRoot
                         };
-                        if (await contentDialog.ShowAsync() == ContentDialogResult.Primary)
+                        if (await confirmDialog.ShowAsync() == ContentDialogResult.Primary)
                         {
                             // Games are refreshed and the completion dialog shown only when the
                             // update reports success. A false result, or a cancel, closes quietly.
                             if (await _updateService.UpdateGameData())
                             {
                                 RefreshGames();
-                                ContentDialog contentDialog2 = new ContentDialog
+                                ContentDialog completeDialog = new ContentDialog
                                 {
                                     Title = "Update Complete",
                                     Content = "Game data has been updated successfully.",
                                     CloseButtonText = "OK",
                                     XamlRoot = App.MainWindow.Content.XamlRoot
                                 };
-                                await contentDialog2.ShowAsync();
+                                await completeDialog.ShowAsync();
                             }
                         }
                     }
-                    else if (result == null)
+                    else if (newVersion == null)
                     {
-                        ContentDialog contentDialog3 = new ContentDialog
+                        ContentDialog noUpdatesDialog = new ContentDialog
                         {
                             Title = "No Updates",
                             Content = "Everything is up to date.",
                             CloseButtonText = "OK",
                             XamlRoot = App.MainWindow.Content.XamlRoot
                         };
-                        await contentDialog3.ShowAsync();
+                        await noUpdatesDialog.ShowAsync();
                     }
 
                     // Reloads the selected game's version list, since the manifests may have
@@ -287,14 +287,14 @@ namespace MineTec.ViewModels
                 }
                 catch
                 {
-                    ContentDialog contentDialog4 = new ContentDialog
+                    ContentDialog failedDialog = new ContentDialog
                     {
                         Title = "Update Check Failed",
                         Content = "Unable to check for updates. Please try again later.",
                         CloseButtonText = "OK",
                         XamlRoot = App.MainWindow.Content.XamlRoot
                     };
-                    await contentDialog4.ShowAsync();
+                    await failedDialog.ShowAsync();
                 }
             }
             finally
