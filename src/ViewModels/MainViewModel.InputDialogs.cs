@@ -33,8 +33,8 @@ namespace MineTec.ViewModels
             StackPanel keybindPanel = new StackPanel {
                 Spacing = 12.0
             };
-            string[] modifierOptions = new string[4] { "None", "ALT", "CTRL", "SHIFT" };
-            string[] sourceArray = new string[55]
+            string[] modifierOptions = new string[] { "None", "ALT", "CTRL", "SHIFT" };
+            string[] keyOptions = new string[]
             {
                     "F1", "F2", "F3", "F4", "F5", "F6", "F7", "F8", "F9", "F10",
                     "F11", "F12", "A", "B", "C", "D", "E", "F", "G", "H",
@@ -47,9 +47,9 @@ namespace MineTec.ViewModels
                 // A stored key is either "KEY" or "MODIFIER+KEY". Only a two-part split counts as
                 // modified, so "CTRL+F5" gives modifier "CTRL" and key "F5", while "F5" gives
                 // "None" and "F5".
-                string[] array = keybind.Key.Split('+');
-                string text = ((array.Length == 2) ? array[0] : "None");
-                string text2 = ((array.Length != 2) ? array[0] : array[1]);
+                string[] parts = keybind.Key.Split('+');
+                string modifier = ((parts.Length == 2) ? parts[0] : "None");
+                string key = ((parts.Length != 2) ? parts[0] : parts[1]);
                 Grid grid = new Grid {
                     ColumnSpacing = 8.0
                 };
@@ -68,28 +68,28 @@ namespace MineTec.ViewModels
                 };
                 // If the stored modifier or key is not in the option list, SelectedItem finds no
                 // match and the box starts with nothing selected.
-                ComboBox comboBox = new ComboBox {
+                ComboBox modifierBox = new ComboBox {
                     ItemsSource = modifierOptions,
-                    SelectedItem = text,
+                    SelectedItem = modifier,
                     Tag = keybind,
                     HorizontalAlignment = HorizontalAlignment.Stretch
                 };
-                ComboBox comboBox2 = new ComboBox {
-                    ItemsSource = sourceArray,
-                    SelectedItem = text2,
+                ComboBox keyBox = new ComboBox {
+                    ItemsSource = keyOptions,
+                    SelectedItem = key,
                     Tag = keybind,
                     HorizontalAlignment = HorizontalAlignment.Stretch
                 };
                 Grid.SetColumn(textBlock, 0);
-                Grid.SetColumn(comboBox, 1);
-                Grid.SetColumn(comboBox2, 2);
+                Grid.SetColumn(modifierBox, 1);
+                Grid.SetColumn(keyBox, 2);
                 grid.Children.Add(textBlock);
-                grid.Children.Add(comboBox);
-                grid.Children.Add(comboBox2);
+                grid.Children.Add(modifierBox);
+                grid.Children.Add(keyBox);
                 keybindPanel.Children.Add(grid);
             }
 
-            ContentDialog contentDialog = new ContentDialog {
+            ContentDialog dialog = new ContentDialog {
                 Title = "Configure Keybinds",
                 Content = new ScrollViewer {
                     Content = keybindPanel,
@@ -99,24 +99,24 @@ namespace MineTec.ViewModels
                 CloseButtonText = "Cancel",
                 XamlRoot = xamlRoot
             };
-            if (await contentDialog.ShowAsync() != ContentDialogResult.Primary) {
+            if (await dialog.ShowAsync() != ContentDialogResult.Primary) {
                 return;
             }
 
             // The Keybind objects from the list are changed in place through the Tag, so saving
             // the same list below writes the edits.
             foreach (UIElement child in keybindPanel.Children) {
-                if (child is Grid grid2) {
-                    ComboBox comboBox3 = grid2.Children.OfType<ComboBox>().FirstOrDefault();
-                    ComboBox comboBox4 = grid2.Children.OfType<ComboBox>().LastOrDefault();
-                    if (comboBox3?.Tag is Keybind keybind2 && comboBox4 != null) {
+                if (child is Grid row) {
+                    ComboBox modifierBox = row.Children.OfType<ComboBox>().FirstOrDefault();
+                    ComboBox keyBox = row.Children.OfType<ComboBox>().LastOrDefault();
+                    if (modifierBox?.Tag is Keybind keybind && keyBox != null) {
                         // A box with nothing selected keeps the stored part it could not show.
-                        string[] storedParts = keybind2.Key.Split('+');
-                        string text3 = comboBox3.SelectedItem?.ToString() ?? ((storedParts.Length == 2) ? storedParts[0] : "None");
-                        string text4 = comboBox4.SelectedItem?.ToString() ?? ((storedParts.Length != 2) ? storedParts[0] : storedParts[1]);
+                        string[] storedParts = keybind.Key.Split('+');
+                        string modifier = modifierBox.SelectedItem?.ToString() ?? ((storedParts.Length == 2) ? storedParts[0] : "None");
+                        string key = keyBox.SelectedItem?.ToString() ?? ((storedParts.Length != 2) ? storedParts[0] : storedParts[1]);
                         // With modifier "CTRL" and key "F5" this stores "CTRL+F5"; with "None" it
                         // stores just "F5", matching the format parsed above.
-                        keybind2.Key = ((text3 == "None") ? text4 : (text3 + "+" + text4));
+                        keybind.Key = ((modifier == "None") ? key : (modifier + "+" + key));
                     }
                 }
             }
@@ -246,7 +246,7 @@ namespace MineTec.ViewModels
             try {
                 // Keys are compared without case. ToDictionary throws if two settings differ only
                 // in case, and the catch below reports that as a failed save.
-                Dictionary<string, string> settings = ConfigSettings.ToDictionary((ConfigSetting setting) => setting.Key, (ConfigSetting setting) => setting.Value, StringComparer.OrdinalIgnoreCase);
+                Dictionary<string, string> settings = ConfigSettings.ToDictionary(setting => setting.Key, setting => setting.Value, StringComparer.OrdinalIgnoreCase);
                 _presetLibraryService.SavePreset(SelectedGame.Name, SelectedGame.DisplayName, presetName, description, settings);
                 // The preset list is refreshed only when a config path exists; the preset itself
                 // is already saved either way.
