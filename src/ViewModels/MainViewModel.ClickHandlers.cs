@@ -243,8 +243,8 @@ namespace MineTec.ViewModels
                 var evaluated = SelectedGame;
                 if (evaluated != null)
                 {
-                    var (usabilitySuccess, gameCompatSuccess, usabilityError) = _gameDetectionService.CheckNorviViaComponents(evaluated, evaluated.Name);
-                    evaluated.UpdateNorviViaStatus(usabilitySuccess, gameCompatSuccess);
+                    var (hasPak, hasUE4SS, _) = _gameDetectionService.CheckNorviViaComponents(evaluated, evaluated.Name);
+                    evaluated.UpdateNorviViaStatus(hasPak, hasUE4SS);
                     SelectedGame = evaluated;
                 }
                 IsLoading = false;

@@ -120,8 +120,8 @@ namespace MineTec.ViewModels
                     // After a successful install, the component status is checked again from disk
                     // so that the bound button states (install, update, config, keybinds) reflect
                     // the new files.
-                    var (modInstalled, configInstalled, detectedName) = _gameDetectionService.CheckNorviViaComponents(SelectedGame, SelectedGame.Name);
-                    SelectedGame.UpdateNorviViaStatus(modInstalled, configInstalled);
+                    var (hasPak, hasUE4SS, _) = _gameDetectionService.CheckNorviViaComponents(SelectedGame, SelectedGame.Name);
+                    SelectedGame.UpdateNorviViaStatus(hasPak, hasUE4SS);
                     OnPropertyChanged(nameof(SelectedGame));
                     OnPropertyChanged(nameof(CanInstall));
                     OnPropertyChanged(nameof(CanUpdate));

@@ -659,16 +659,13 @@ public partial class MainViewModel : INotifyPropertyChanged
                 game.Config.executable_name = Path.GetFileName(validatedExecutablePath);
             }
 
-            bool isInstalled;
-            bool hasAnyComponent;
-            string? ue4ssPath;
-            (isInstalled, hasAnyComponent, ue4ssPath) = _gameDetectionService.CheckNorviViaComponents(game, game.Name);
-            game.UpdateNorviViaStatus(isInstalled, hasAnyComponent);
+            var (hasPak, hasUE4SS, ue4ssParentPath) = _gameDetectionService.CheckNorviViaComponents(game, game.Name);
+            game.UpdateNorviViaStatus(hasPak, hasUE4SS);
 
             // Update cached paths
-            if (ue4ssPath != null)
+            if (ue4ssParentPath != null)
             {
-                game.CachedUE4SSPath = Path.Combine(ue4ssPath, "ue4ss");
+                game.CachedUE4SSPath = Path.Combine(ue4ssParentPath, "ue4ss");
             }
 
             // Find and replace the game in the list

@@ -29,9 +29,9 @@ namespace MineTec.ViewModels
                 {
                     // Re-detect the installed components from disk rather than assuming removal,
                     // so a partial uninstall still reports the game's true status.
-                    var (hasMod, mismatch, _) = _gameDetectionService.CheckNorviViaComponents(
+                    var (hasPak, hasUE4SS, _) = _gameDetectionService.CheckNorviViaComponents(
                         SelectedGame, SelectedGame.Name);
-                    SelectedGame.UpdateNorviViaStatus(hasMod, mismatch);
+                    SelectedGame.UpdateNorviViaStatus(hasPak, hasUE4SS);
                     // These computed properties depend on the game's status but raise no change
                     // event of their own, so bindings must be told explicitly.
                     OnPropertyChanged(nameof(SelectedGame));
