@@ -21,7 +21,7 @@ namespace MineTec.ViewModels
         /// async void with an empty catch: callers cannot await it, and a failure to show the
         /// dialog is dropped so it cannot crash the app.
         /// </summary>
-        private async void ShowManualGameErrorAsync(string errorMessage)
+        private async void ShowGameDetectionErrorAsync(string errorMessage)
         {
             try
             {

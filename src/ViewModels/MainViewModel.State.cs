@@ -331,7 +331,7 @@ namespace MineTec.ViewModels
             }
             catch (Exception ex)
             {
-                ShowManualGameErrorAsync(ex.Message);
+                ShowGameDetectionErrorAsync(ex.Message);
             }
             finally
             {
@@ -362,7 +362,7 @@ namespace MineTec.ViewModels
             }
             catch (Exception ex)
             {
-                ShowManualGameErrorAsync(ex.Message);
+                ShowGameDetectionErrorAsync(ex.Message);
             }
             finally
             {
