@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using MineTec.Models;
 using MineTec.Services;
 using Microsoft.UI.Xaml;
-using System.ComponentModel;
 using Windows.Storage;
 using WinRT.Interop;
 using MineTec.Data;
