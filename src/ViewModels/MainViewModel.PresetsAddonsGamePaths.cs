@@ -705,9 +705,9 @@ public partial class MainViewModel : INotifyPropertyChanged
                 var executableOverrides = _dataService.LoadData<Dictionary<string, string>>("manual_game_executables.json");
                 if (executableOverrides.Remove(game.Name))
                     _dataService.SaveData("manual_game_executables.json", executableOverrides);
-                var sensitivityOverrides = _dataService.LoadData<Dictionary<string, int>>("manual_game_engines.json");
-                if (sensitivityOverrides.Remove(game.Name))
-                    _dataService.SaveData("manual_game_engines.json", sensitivityOverrides);
+                var engineOverrides = _dataService.LoadData<Dictionary<string, int>>("manual_game_engines.json");
+                if (engineOverrides.Remove(game.Name))
+                    _dataService.SaveData("manual_game_engines.json", engineOverrides);
 
                 // Refresh games list
                 RefreshGames();
