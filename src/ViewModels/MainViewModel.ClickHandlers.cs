@@ -35,7 +35,6 @@ namespace MineTec.ViewModels
                 {
                     try
                     {
-                        Dictionary<string, string>? previousSettings = null;
                         // Handlers are detached so applying the preset does not fire a per-setting
                         // save or change reaction for every value it rewrites.
                         foreach (var setting in ConfigSettings)
@@ -43,7 +42,7 @@ namespace MineTec.ViewModels
 
                         // Snapshot taken before ApplyPreset mutates the settings, so
                         // HighlightAndScrollChanges can compare old and new values by key.
-                        previousSettings = ConfigSettings.ToDictionary(
+                        Dictionary<string, string> previousSettings = ConfigSettings.ToDictionary(
                             s => s.Key,
                             s => s.Value);
 
@@ -104,7 +103,7 @@ namespace MineTec.ViewModels
                     
                 var dialog = new ContentDialog
                 {
-                    Title = $"Screenshot Captured",
+                    Title = "Screenshot Captured",
                     Content = $"{(compact ? "Compact" : "Full")} configuration screenshot has been copied to clipboard.",
                     CloseButtonText = "OK",
                     XamlRoot = App.MainWindow.Content.XamlRoot
@@ -214,9 +213,8 @@ namespace MineTec.ViewModels
                     // the refresh cleared it.
                     RefreshGames();
                     IsLoading = true;
-                    var overriddenGame = _allGames.FirstOrDefault(g => g.Name == game.Name)
+                    detectedTargetGame = _allGames.FirstOrDefault(g => g.Name == game.Name)
                         ?? throw new InvalidOperationException("Automatic detection could not find this game. Add its correct executable manually.");
-                    detectedTargetGame = overriddenGame;
                 }
                 else
                 {

@@ -570,7 +570,6 @@ public partial class MainViewModel : INotifyPropertyChanged
             confirmBanner.AttachTo(parent);
         }
         LogService.LogInfo("UpdateUE4SS confirmation banner shown");
-        return;
     }
 
     private async Task OverrideGamePath(Game game)

@@ -468,8 +468,7 @@ namespace MineTec.ViewModels
                 // Template presets start from defaults; if the restore fails, nothing is applied.
                 if (TryParseTemplatePreset(presetName, out _, out _, out _))
                 {
-                    var result = await _modService.RestoreDefaults(SelectedGame);
-                    if (!result)
+                    if (!await _modService.RestoreDefaults(SelectedGame))
                     {
                         return;
                     }
