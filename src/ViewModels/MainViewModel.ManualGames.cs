@@ -52,14 +52,14 @@ namespace MineTec.ViewModels
                 if (match is not null)
                 {
                     var matchedConfig = match.Value.Value;
-                    bool requiresProjectMarker = ExecutableDirectoryLayout.IsConfigured(matchedConfig.executable_directory)
+                    bool isOutsideKnownLayout = ExecutableDirectoryLayout.IsConfigured(matchedConfig.executable_directory)
                         ? ExecutableDirectoryLayout.InferInstallRoot(executablePath, matchedConfig.executable_directory) is null
                         : string.IsNullOrEmpty(GameExecutableResolver.FindUnrealProjectPath(executablePath));
 
                     // Some configs accept only the real install root. If the chosen file sits in
                     // no recognised layout, it is taken as a launcher and the real executable is
                     // looked up beneath the inferred root.
-                    if (matchedConfig.install_root_only && requiresProjectMarker)
+                    if (matchedConfig.install_root_only && isOutsideKnownLayout)
                     {
                         var selectedLauncher = executablePath;
                         // The search touches the file system, so it runs off the UI thread. It may

@@ -822,8 +822,8 @@ namespace MineTec.ViewModels
             }
 
             // Looked up again so edits made since the hotkey was registered are used.
-            var freshLibrary = _presetLibraryService.GetPreset(game.Name, preset.Name);
-            if (freshLibrary == null)
+            var freshPreset = _presetLibraryService.GetPreset(game.Name, preset.Name);
+            if (freshPreset == null)
             {
                 return;
             }
@@ -831,7 +831,7 @@ namespace MineTec.ViewModels
             // Works on a separate load from disk, not ConfigSettings, so the editor's lists are
             // not changed and no highlight is shown.
             var settings = _configService.LoadConfig(configPath, game);
-            if (ApplyOverrideValues(freshLibrary.Settings, settings) == 0)
+            if (ApplyOverrideValues(freshPreset.Settings, settings) == 0)
             {
                 return;
             }
