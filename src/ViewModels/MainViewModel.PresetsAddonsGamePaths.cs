@@ -328,8 +328,7 @@ public partial class MainViewModel : INotifyPropertyChanged
 
     private void OpenSettings()
     {
-        var mainWindow = (MainWindow)App.MainWindow;
-        var mainPage = (MainPage)mainWindow.Content;
+        var mainPage = (MainPage)App.MainWindow.Content;
         mainPage.NavigateToSettings();
     }
 

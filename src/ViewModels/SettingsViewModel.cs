@@ -207,7 +207,7 @@ namespace MineTec.ViewModels
         private void NavigateBack()
         {
             // Assumes the window content is a MainPage; any other content makes this cast throw.
-            var mainPage = (MainPage)((MainWindow)App.MainWindow).Content;
+            var mainPage = (MainPage)App.MainWindow.Content;
             mainPage.NavigateBack();
             if (mainPage.DataContext is MainViewModel mainVM)
             {
