@@ -468,8 +468,7 @@ namespace MineTec.ViewModels
                 // Template presets start from defaults; if the restore fails, nothing is applied.
                 if (TryParseTemplatePreset(presetName, out _, out _, out _))
                 {
-                    var result = await _modService.RestoreDefaults(SelectedGame);
-                    if (!result)
+                    if (!await _modService.RestoreDefaults(SelectedGame))
                     {
                         return;
                     }
@@ -823,8 +822,8 @@ namespace MineTec.ViewModels
             }
 
             // Looked up again so edits made since the hotkey was registered are used.
-            var freshLibrary = _presetLibraryService.GetPreset(game.Name, preset.Name);
-            if (freshLibrary == null)
+            var freshPreset = _presetLibraryService.GetPreset(game.Name, preset.Name);
+            if (freshPreset == null)
             {
                 return;
             }
@@ -832,7 +831,7 @@ namespace MineTec.ViewModels
             // Works on a separate load from disk, not ConfigSettings, so the editor's lists are
             // not changed and no highlight is shown.
             var settings = _configService.LoadConfig(configPath, game);
-            if (ApplyOverrideValues(freshLibrary.Settings, settings) == 0)
+            if (ApplyOverrideValues(freshPreset.Settings, settings) == 0)
             {
                 return;
             }

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using MineTec.Models;
 using MineTec.Services;
 using Microsoft.UI.Xaml;
-using System.ComponentModel;
 using Windows.Storage;
 using WinRT.Interop;
 using MineTec.Data;
@@ -21,7 +20,7 @@ namespace MineTec.ViewModels
         /// async void with an empty catch: callers cannot await it, and a failure to show the
         /// dialog is dropped so it cannot crash the app.
         /// </summary>
-        private async void ShowManualGameErrorAsync(string errorMessage)
+        private async void ShowGameDetectionErrorAsync(string errorMessage)
         {
             try
             {

@@ -328,8 +328,7 @@ public partial class MainViewModel : INotifyPropertyChanged
 
     private void OpenSettings()
     {
-        var mainWindow = (MainWindow)App.MainWindow;
-        var mainPage = (MainPage)mainWindow.Content;
+        var mainPage = (MainPage)App.MainWindow.Content;
         mainPage.NavigateToSettings();
     }
 
@@ -570,7 +569,6 @@ public partial class MainViewModel : INotifyPropertyChanged
             confirmBanner.AttachTo(parent);
         }
         LogService.LogInfo("UpdateUE4SS confirmation banner shown");
-        return;
     }
 
     private async Task OverrideGamePath(Game game)
@@ -659,16 +657,13 @@ public partial class MainViewModel : INotifyPropertyChanged
                 game.Config.executable_name = Path.GetFileName(validatedExecutablePath);
             }
 
-            bool isInstalled;
-            bool hasAnyComponent;
-            string? ue4ssPath;
-            (isInstalled, hasAnyComponent, ue4ssPath) = _gameDetectionService.CheckNorviViaComponents(game, game.Name);
-            game.UpdateNorviViaStatus(isInstalled, hasAnyComponent);
+            var (hasPak, hasUE4SS, ue4ssParentPath) = _gameDetectionService.CheckNorviViaComponents(game, game.Name);
+            game.UpdateNorviViaStatus(hasPak, hasUE4SS);
 
             // Update cached paths
-            if (ue4ssPath != null)
+            if (ue4ssParentPath != null)
             {
-                game.CachedUE4SSPath = Path.Combine(ue4ssPath, "ue4ss");
+                game.CachedUE4SSPath = Path.Combine(ue4ssParentPath, "ue4ss");
             }
 
             // Find and replace the game in the list
@@ -708,9 +703,9 @@ public partial class MainViewModel : INotifyPropertyChanged
                 var executableOverrides = _dataService.LoadData<Dictionary<string, string>>("manual_game_executables.json");
                 if (executableOverrides.Remove(game.Name))
                     _dataService.SaveData("manual_game_executables.json", executableOverrides);
-                var sensitivityOverrides = _dataService.LoadData<Dictionary<string, int>>("manual_game_engines.json");
-                if (sensitivityOverrides.Remove(game.Name))
-                    _dataService.SaveData("manual_game_engines.json", sensitivityOverrides);
+                var engineOverrides = _dataService.LoadData<Dictionary<string, int>>("manual_game_engines.json");
+                if (engineOverrides.Remove(game.Name))
+                    _dataService.SaveData("manual_game_engines.json", engineOverrides);
 
                 // Refresh games list
                 RefreshGames();
