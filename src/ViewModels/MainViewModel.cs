@@ -523,7 +523,7 @@ namespace MineTec.ViewModels
             }
         }
 
-        public (bool HasRayReconstruction, List<string> QualityPresets, List<string> OtherPresets) GetWizardPresets()
+        public (bool HasDefaults, List<string> QualityPresets, List<string> OtherPresets) GetWizardPresets()
         {
             var configPath = SelectedGame?.GetConfigPath();
             if (SelectedGame?.HasNorviVia != true || configPath == null)
@@ -531,9 +531,9 @@ namespace MineTec.ViewModels
 
             var presetNames = _configService.GetAvailablePresets(configPath, SelectedGame);
 
-            // The ray reconstruction step is offered only when a uplus_recommended preset exists;
-            // that preset is excluded from the other list.
-            var hasRayReconstruction = presetNames.Any(p =>
+            // The defaults step is offered only when a uplus_recommended preset exists; that
+            // preset is excluded from the other list.
+            var hasDefaults = presetNames.Any(p =>
                 p.Equals("uplus_recommended", StringComparison.OrdinalIgnoreCase));
 
             var qualityPresets = presetNames
@@ -547,7 +547,7 @@ namespace MineTec.ViewModels
                 .OrderBy(p => p, StringComparer.CurrentCultureIgnoreCase)
                 .ToList();
 
-            return (hasRayReconstruction, qualityPresets, otherPresets);
+            return (hasDefaults, qualityPresets, otherPresets);
         }
 
         public List<ConfigSetting> GetWizardCategorySettings(string category)

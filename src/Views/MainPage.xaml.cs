@@ -355,9 +355,7 @@ public sealed partial class MainPage : Page
 
         var presets = ViewModel.GetWizardPresets();
         var dialog = new ConfigurationWizardDialog(
-            // The wizard's defaults step applies uplus_recommended, whose presence is what
-            // GetWizardPresets reports as HasRayReconstruction.
-            hasDefaults: presets.HasRayReconstruction,
+            hasDefaults: presets.HasDefaults,
             canReset: ViewModel.CanResetToDefaults(),
             qualityPresets: presets.QualityPresets,
             otherPresets: presets.OtherPresets,
